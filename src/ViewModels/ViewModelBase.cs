@@ -1,0 +1,9 @@
+using Avalonia.ReactiveUI;
+using ReactiveUI;
+
+namespace MultiTables.ViewModels;
+
+public class ViewModelBase : ReactiveObject
+{
+    
+}
