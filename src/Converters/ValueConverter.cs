@@ -134,3 +134,21 @@ public class BoolToOrientationConverter : IValueConverter
     public object ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) =>
         throw new NotSupportedException();
 }
+
+public class TextAlignmentToHorizontalAlignmentConverter : IValueConverter
+{
+    /// <summary>
+    /// Left, Center and Right map to the same horizontal alignment; anything else stretches.
+    /// </summary>
+    public object Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) =>
+        value switch
+        {
+            TextAlignment.Left => HorizontalAlignment.Left,
+            TextAlignment.Center => HorizontalAlignment.Center,
+            TextAlignment.Right => HorizontalAlignment.Right,
+            _ => HorizontalAlignment.Stretch
+        };
+
+    public object ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) =>
+        throw new NotSupportedException();
+}

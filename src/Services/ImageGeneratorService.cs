@@ -110,7 +110,7 @@ public class ImageGeneratorService : IImageGeneratorService
 
         // The context is disposed when the method returns, after the outer border is drawn, which
         // finishes the drawing into bmp.
-        using var ctx = bmp.CreateDrawingContext(useScaledDrawing: true);
+        using var ctx = bmp.CreateDrawingContext(true);
 
         // ─── ОДИН раз включаем опции и заливаем фон ─────────────────────────
         ctx.PushRenderOptions(SharedRenderOptions);

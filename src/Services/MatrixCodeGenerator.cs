@@ -3,6 +3,13 @@
  * null for null or empty text. The writer produces a BGRA pixel array, which is copied straight
  * into an Avalonia WriteableBitmap at 96 DPI.
  */
+using System.Runtime.InteropServices;
+using Avalonia;
+using Avalonia.Platform;
+using ZXing;
+using ZXing.Common;
+using ZXing.Rendering;
+
 namespace MultiTables.Services;
 
 public static class MatrixCodeGenerator

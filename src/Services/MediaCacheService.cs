@@ -1,3 +1,4 @@
+using Avalonia.Platform;
 using System.IO;
 
 namespace MultiTables.Services;

@@ -5,6 +5,10 @@
  * callbacks are attached to each cloned element and to the stack. Property lists are cached per
  * type in a static dictionary shared by all instances.
  */
+using System.Collections;
+using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.Windows.Input;
 using MultiTables.Models;
 
 namespace MultiTables.Services;

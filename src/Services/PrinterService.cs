@@ -6,6 +6,10 @@
  * prepared before the printer is configured. Printers are discovered through PowerShell on Windows
  * and through lpstat elsewhere, keeping only online printers that match the filter text.
  */
+using System.Diagnostics;
+using System.Text;
+using Avalonia;
+using Avalonia.Media;
 using System.Runtime.InteropServices;
 using MultiTables.API;
 using MultiTables.Converters;

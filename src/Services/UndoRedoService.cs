@@ -14,17 +14,6 @@ using MultiTables.Models;
 
 namespace MultiTables.Services;
 
-public interface IUndoRedoService
-{
-    bool CanUndo { get; }
-    bool CanRedo { get; }
-    event Action? HistoryChanged;
-
-    void Undo();
-    void Redo();
-    void ResetHistory();
-}
-
 public class UndoRedoService : IUndoRedoService
 {
     private readonly IStackElementsService _stackService;

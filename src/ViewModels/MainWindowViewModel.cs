@@ -993,15 +993,15 @@ public class MainWindowViewModel : ViewModelBase
         var window = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
         if (window == null) return;
         // A closed dialog yields null, which matches no case, so nothing is cloned. Nearby passes
-        // end false and End passes end true.
+        // insertToEnd false and End passes insertToEnd true.
         var result = await new DuplicateDialog().ShowDialog<MultiTables.Enums.DuplicateResult?>(window);
         switch (result)
         {
             case MultiTables.Enums.DuplicateResult.Nearby:
-                _stackService.CloneStackElement(template, end: false);
+                _stackService.CloneStackElement(template, insertToEnd: false);
                 break;
             case MultiTables.Enums.DuplicateResult.End:
-                _stackService.CloneStackElement(template, end: true);
+                _stackService.CloneStackElement(template, insertToEnd: true);
                 break;
         }
     }

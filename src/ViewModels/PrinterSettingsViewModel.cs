@@ -12,7 +12,6 @@ using System.IO;
 using System.Reactive;
 using Avalonia;
 using Avalonia.Threading;
-using MultiTables.Config;
 using MultiTables.i18n;
 
 namespace MultiTables.ViewModels;

@@ -89,8 +89,8 @@ public class UpdateViewModel : ViewModelBase
             var update = await _githubApiService.GetLatestReleaseInfoAsync();
             if (update != null)
             {
-                _latestVersion = update.Value.Version;
-                _downloadUrl = update.Value.Url;
+                _latestVersion = update.Value.TagName;
+                _downloadUrl = update.Value.DownloadUrl;
             }
 
             if (string.IsNullOrEmpty(_latestVersion))

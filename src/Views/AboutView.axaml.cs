@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using MultiTables.i18n;
-using MultiTables.Utils;
 
 namespace MultiTables.Views;
 

@@ -9,6 +9,45 @@
  * while DoDragDrop is awaited. Stack drop feedback is a set of style classes added to each item's
  * StackRootBorder; the _prev* fields remember them so they can be removed.
  */
+/*
+ * Code-behind for the main window, whose constructor only loads its declared markup.
+ */
+/*
+ * Code-behind for the main window that connects window, pointer, keyboard and drag events to the
+ * sections and to a MainWindowViewModel held in DataContext. Each handler first checks that
+ * DataContext is that view model and does nothing when it is not. The layout is rebuilt once when
+ * the window loads, and again each time the view model reports a change to IsVertical. Activation
+ * events are mirrored into IsWindowActive. Key handlers hand Ctrl+A and Ctrl+Z to a focused text
+ * box before they act on sections.
+ */
+/*
+ * Starts drag-and-drop moves of single sections and of whole rows, and declares the snapshot
+ * records for resizing the edges between sections or elements. A section drag stores the dragged
+ * section and its owning element in fields, then hands a DataObject keyed "DragSection" to
+ * DragDrop. A row drag stores the row's index in the view model list, sets a dragging flag and
+ * outlines the row, then starts a drag keyed "DragStackIndex". Both handlers release pointer
+ * capture and mark the press handled before dragging, and ignore a COMException thrown by the
+ * drag.
+ */
+/*
+ * Builds the visual tree for one table section in code and wires its focus, pointer and drag-drop
+ * handlers to the window. A Border sized by the section's Width holds a Grid. The Grid layers a
+ * rotatable panel (picture, text box, vector graphic), a selection overlay, a move grip and a
+ * right-edge resize strip. Most bindings resolve against the inherited data context, but the two
+ * handle scales read HandleScale from the window's own data context. Dropping format data copies
+ * position and size onto the section only when the view model's SectionGeometryAvailable accepts
+ * the new width and height.
+ */
+/*
+ * Builds, in code, the visual tree for one stacked block and returns its outer border. That border
+ * holds a single-cell grid where four drop markers overlay a two-row layout: a numbered drag
+ * handle above, and below it a body grid with the print checkbox, a header holding the length
+ * editor and delete button, the zoomable element presenter, and the add-row and clone buttons.
+ * Most bindings resolve against the block's own data context. Print-selection mode, preview mode
+ * and the clone command come from the nearest ItemsControl's data context, and ViewScale comes from the
+ * Window's. Pointer events on the handle go to the class's OnStackElement handlers, and the
+ * presenter gets its panel and item views from CreateElementsPanel and CreateElementView.
+ */
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -19,6 +58,40 @@ using Avalonia.VisualTree;
 using System.Linq;
 using MultiTables.ViewModels;
 using Avalonia.Threading;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Media;
+using Avalonia.Platform.Storage;
+using MultiTables.Models;
+using MultiTables.Services;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media.Imaging;
+using Microsoft.Extensions.DependencyInjection;
+using System.Text.Json;
+using MultiTables.i18n;
+using ReactiveUI;
+using Avalonia.Controls.Templates;
+using Avalonia.Platform;
+using Avalonia.Layout;
+using MultiTables.Converters;
+using System.Net.Http.Headers;
+using System.Reactive;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Threading.Channels;
+using Avalonia.Animation;
+using Avalonia.Animation.Easings;
+using Avalonia.Styling;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using System.Reactive.Subjects;
+using Avalonia.Controls.Notifications;
+using Avalonia.Controls.Presenters;
+using Avalonia.Skia;
+using Projektanker.Icons.Avalonia;
+using SkiaSharp;
+using Svg.Skia;
 
 namespace MultiTables.Views;
 
@@ -959,5 +1032,918 @@ public partial class MainWindow : Window
         // Ищем containerBorder через именной контрол (x:Name="StackRootBorder")
         return lbi.GetVisualDescendants().OfType<Border>()
             .FirstOrDefault(b => b.Name == "StackRootBorder");
+    }
+
+    public MainWindow()
+    {
+        // Named controls and markup bindings exist only once this call returns.
+        InitializeComponent();
+        MainGridListBox.ItemTemplate = new FuncDataTemplate<StackElements>((_, _) => CreateStackElementView());
+        _autoScrollTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(ScrollDt) };
+        _autoScrollTimer.Tick += AutoScrollTick;
+        DataContextChanged += VmDataContextChanged;
+        Activated += OnActivated;
+        Deactivated += OnDeactivated;
+        Opened += OnOpened;
+        Closed += OnClosed;
+        Loaded += OnWindowLoaded;
+        AddHandler(KeyDownEvent, OnSelectAllKeyDown, RoutingStrategies.Tunnel);
+        AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
+        AddHandler(PointerPressedEvent, OnSectionPointerPreview, RoutingStrategies.Tunnel);
+        AddHandler(PointerWheelChangedEvent, OnPointerWheelChanged, RoutingStrategies.Tunnel);
+        DragDrop.SetAllowDrop(this, true);
+        AddHandler(DragDrop.DragOverEvent, OnDragOver);
+        AddHandler(DragDrop.DropEvent, OnDrop);
+    }
+
+    private static Section? FindSectionAncestorDataContext(Control control) => FindAncestorDataContext<Section>(control);
+
+    /// <summary>
+    /// The stack list item that holds the visual, or null outside the list.
+    /// </summary>
+    private static ListBoxItem? FindElementItemForVisual(Control control) => control.FindAncestorOfType<ListBoxItem>();
+
+    /// <summary>
+    /// One element row from the ElementTemplate markup, its sections built by BuildSectionView.
+    /// </summary>
+    private Control CreateElementView()
+    {
+        var view = ((IDataTemplate)this.FindResource("ElementTemplate")!).Build(null)!;
+        var sections = ((Grid)view).Children.OfType<ItemsControl>().First();
+        sections.ItemTemplate = new FuncDataTemplate<Section>((section, scope) => BuildSectionView(section, scope));
+        return view;
+    }
+
+    /// <summary>
+    /// Element rows stack downwards, 2 px apart as StackElements.RecalculationSizes counts them.
+    /// </summary>
+    private Panel CreateElementsPanel() => new StackPanel { Spacing = 2 };
+
+    /// <summary>
+    /// Starts at the control's visual parent, not the control itself, and returns the first
+    /// DataContext of type T. Gives null when no ancestor matches or when control is null.
+    /// </summary>
+    private static T? FindAncestorDataContext<T>(Control control) where T : class
+    {
+        for (var visual = control?.GetVisualParent(); visual != null; visual = visual.GetVisualParent())
+        {
+            if (visual is Control c && c.DataContext is T vm)
+                return vm;
+        }
+        return null;
+    }
+    /// <summary>
+    /// Each new view model gets a PropertyChanged subscription, so flipping IsVertical rebuilds the
+    /// grid through VerticalStyle.
+    /// </summary>
+    private void VmDataContextChanged(object? sender, System.EventArgs e)
+    {
+        if (DataContext is MainWindowViewModel vm)
+        {
+            vm.PropertyChanged += (_, args) =>
+            {
+                if (args.PropertyName == nameof(MainWindowViewModel.IsVertical))
+                    VerticalStyle();
+            };
+        }
+    }
+    /// <summary>
+    /// Replaces MainGrid's definitions with three star/auto/star tracks. When IsVertical is true
+    /// these are columns, with the splitter in column 1 and the preview in column 2. Otherwise they
+    /// are rows, with the splitter in row 1 and the preview in row 2. A missing view model falls
+    /// into the stacked branch.
+    /// </summary>
+    private void VerticalStyle()
+    {
+        var DataContext = this.DataContext as MainWindowViewModel;
+        // Both collections are cleared so that only one axis has definitions after the switch.
+        MainGrid.RowDefinitions.Clear();
+        MainGrid.ColumnDefinitions.Clear();
+        if (DataContext != null && DataContext.IsVertical)
+        {
+            MainGrid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
+            MainGrid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
+            MainGrid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
+
+            Grid.SetColumn(MainGridPreviw, 2);
+            // The row is reset to 0 because the stacked layout may have left the preview in row 2.
+            Grid.SetRow(MainGridPreviw, 0);
+
+            Grid.SetColumn(MainGridSplitter, 1);
+            Grid.SetRow(MainGridSplitter, 0);
+
+            // Swapping the classes keeps exactly one orientation class on each control, whichever
+            // layout came before.
+            MainGridSplitter.Classes.Remove("split_MainPreview_horizontal");
+            MainGridSplitter.Classes.Add("split_MainPreview_vertical");
+            MainGridListBox.Classes.Remove("test_hor");
+            MainGridListBox.Classes.Add("test_vert");
+        }
+        else
+        {
+            MainGrid.RowDefinitions.Add(new RowDefinition(GridLength.Star));
+            MainGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+            MainGrid.RowDefinitions.Add(new RowDefinition(GridLength.Star));
+
+            Grid.SetRow(MainGridPreviw, 2);
+            Grid.SetColumn(MainGridPreviw, 0);
+
+            Grid.SetRow(MainGridSplitter, 1);
+            Grid.SetColumn(MainGridSplitter, 0);
+
+            MainGridSplitter.Classes.Remove("split_MainPreview_vertical");
+            MainGridSplitter.Classes.Add("split_MainPreview_horizontal");
+            MainGridListBox.Classes.Remove("test_vert");
+            MainGridListBox.Classes.Add("test_hor");
+        }
+    }
+
+    /// <summary>
+    /// IsWindowActive becomes true on Opened and Activated, and false on Deactivated and Closed.
+    /// </summary>
+    private void SetWindowActive(bool isActive)
+    {
+        if (DataContext is MainWindowViewModel vm)
+            vm.IsWindowActive = isActive;
+    }
+    private void OnActivated(object? sender, System.EventArgs e) => SetWindowActive(true);
+    private void OnDeactivated(object? sender, System.EventArgs e) => SetWindowActive(false);
+    private void OnOpened(object? sender, System.EventArgs e) => SetWindowActive(true);
+    private void OnClosed(object? sender, System.EventArgs e) => SetWindowActive(false);
+    private void OnWindowLoaded(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => VerticalStyle();
+
+    private void OnSectionGotFocus(object? sender, Avalonia.Input.GotFocusEventArgs e)
+    {
+        if (sender is TextBox tb && tb.DataContext is Section section)
+        {
+            if (DataContext is MainWindowViewModel vm)
+                vm.OnSectionFocused(section);
+        }
+    }
+
+    /// <summary>
+    /// Offers Copy only when the payload carries files, so other drags show no drop effect.
+    /// </summary>
+    private void OnDragOver(object? sender, DragEventArgs e)
+    {
+        e.DragEffects = e.DataTransfer.Contains(Avalonia.Input.DataFormat.File)
+            ? DragDropEffects.Copy
+            : DragDropEffects.None;
+        e.Handled = true;
+    }
+
+    private void OnDrop(object? sender, DragEventArgs e)
+    {
+        if (!e.DataTransfer.Contains(Avalonia.Input.DataFormat.File))
+            return;
+
+        // When several files are dropped, only the first one is used.
+        var file = e.DataTransfer.TryGetFiles()?.FirstOrDefault();
+        if (file is null)
+            return;
+
+        string path = file.Path.LocalPath;
+        // Lowercasing lets ".PNG" or ".Jpg" pass the extension check.
+        string ext = System.IO.Path.GetExtension(path).ToLower();
+
+        var supported = new HashSet<string> { ".png", ".jpg", ".jpeg", ".bmp", ".svg", ".eps" };
+        if (!supported.Contains(ext))
+            return;
+
+        var pos = e.GetPosition(this);
+        // Hit-tests at the drop point, then walks logical parents until a control's DataContext is
+        // a Section. If the hit visual is not a Control, the walk never starts and nothing is
+        // assigned.
+        var visual = this.GetVisualAt(pos);
+
+        MultiTables.Models.Section? hitSection = null;
+        Control? current = visual as Control;
+        while (current != null)
+        {
+            if (current.DataContext is MultiTables.Models.Section section)
+            {
+                hitSection = section;
+                break;
+            }
+            current = current.Parent as Control;
+        }
+
+        if (hitSection != null)
+        {
+            // A dropped image replaces the section's text.
+            hitSection.ImagePath = path;
+            hitSection.Text = null;
+        }
+
+        e.Handled = true;
+    }
+    /// <summary>
+    /// Reacts only to left-button presses, walking visual parents from the event source. A drag or
+    /// resize handle ends the walk, so those gestures never count as selection presses.
+    /// </summary>
+    private void OnSectionPointerPreview(object? sender, PointerPressedEventArgs e)
+    {
+        var pointerPoint = e.GetCurrentPoint(this);
+        if (!pointerPoint.Properties.IsLeftButtonPressed)
+            return;
+
+        Control? current = e.Source as Control;
+        while (current != null)
+        {
+            if (current is Border border)
+            {
+                if (border.Name == "DragHandle" || border.Name == "SectionResizeHandle")
+                    return;
+
+                if (border.Name == "SectionBorder")
+                {
+                    if (border.DataContext is Section section &&
+                        DataContext is MainWindowViewModel vm)
+                    {
+                        bool isCtrl = e.KeyModifiers.HasFlag(KeyModifiers.Control);
+                        bool isShift = e.KeyModifiers.HasFlag(KeyModifiers.Shift);
+
+                        vm.OnSectionPressed(section, isCtrl, isShift);
+
+                        // Plain clicks stay unhandled so they still reach the controls inside the
+                        // section. Ctrl and Shift clicks are consumed as selection gestures.
+                        if (isCtrl || isShift)
+                            e.Handled = true;
+                    }
+                    return;
+                }
+            }
+            current = current.GetVisualParent() as Control;
+        }
+    }
+
+    /// <summary>
+    /// When a text box outside a NumericUpDown has focus, the first Ctrl+A is left to the text box
+    /// until its whole text is selected. For example, "abc" with a selection from 0 to 3, or an
+    /// empty box, goes on to select all sections.
+    /// </summary>
+    private void OnSelectAllKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.A || !e.KeyModifiers.HasFlag(KeyModifiers.Control))
+            return;
+
+        var focused = TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement();
+
+        if (focused is TextBox tb && tb.FindAncestorOfType<NumericUpDown>() == null)
+        {
+            bool isAllTextSelected =
+                string.IsNullOrEmpty(tb.Text) ||
+                (tb.SelectionStart == 0 && tb.SelectionEnd == tb.Text.Length);
+
+            if (!isAllTextSelected)
+                return;
+        }
+
+        if (this.DataContext is MainWindowViewModel vm)
+        {
+            vm.SelectAllSections();
+            e.Handled = true;
+        }
+    }
+
+    /// <summary>
+    /// Ctrl+Z undoes and Ctrl+Shift+Z redoes at view-model level. A focused plain text box keeps
+    /// these keys for its own text undo.
+    /// </summary>
+    private void OnKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Z && e.KeyModifiers.HasFlag(KeyModifiers.Control))
+        {
+            var focused = TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement();
+            if (focused is TextBox tb && tb.FindAncestorOfType<NumericUpDown>() == null)
+                return;
+
+            if (this.DataContext is MultiTables.ViewModels.MainWindowViewModel vm)
+            {
+                if (e.KeyModifiers.HasFlag(KeyModifiers.Shift))
+                    vm.ExecuteRedo();
+                else
+                    vm.ExecuteUndo();
+
+                e.Handled = true;
+            }
+            return;
+        }
+
+        // Delete or Backspace strips images from every selected section that has one.
+        if (e.Key != Key.Delete && e.Key != Key.Back)
+            return;
+
+        if (DataContext is MainWindowViewModel mainViewModel && mainViewModel.SelectedSections is { Count: > 0 })
+        {
+            bool handled = false;
+            // Iterates a copy of the selection.
+            foreach (var section in mainViewModel.SelectedSections.ToList())
+            {
+                if (!string.IsNullOrEmpty(section.ImagePath) ||
+                    section.ImageBitmap is not null ||
+                    section.IsSvg)
+                {
+                    // Captured before ImagePath is cleared, because the choice depends on
+                    // ImagePath being null.
+                    var bitmapForDispose = section.ImagePath == null ? section.ImageBitmap : null;
+                    
+                    section.IsCode = false;
+                    section.ImagePath = null;
+                    section.ImageBitmap = null;
+                    section.IsSvg = false;
+                    section.SvgContent = null;
+
+                    if (bitmapForDispose != null)
+                        BitmapDisposer.DisposeLater(bitmapForDispose);
+                    
+                    handled = true;
+                }
+            }
+            // The key stays unhandled when no selected section had an image.
+            if (handled)
+                e.Handled = true;
+        }
+    }
+
+    /// <summary>
+    /// Passes the panel's new width to the Element in its DataContext; a zero width is skipped.
+    /// </summary>
+    private void OnSectionsPanelSizeChanged(object? sender, SizeChangedEventArgs e)
+    {
+        if (sender is not Control panel) return;
+        if (panel.DataContext is not Element element) return;
+        double newWidth = e.NewSize.Width;
+        if (newWidth > 0) element.RecalculateSectionWidths(newWidth);
+    }
+
+    /// <summary>
+    /// Returns the reciprocal of the view scale, for example 2 gives 0.5. Falls back to 1.0 when
+    /// the scale is 0.0001 or less, which avoids dividing by zero.
+    /// </summary>
+    public double InverseViewScale =>
+        GetViewScale() > 0.0001 ? 1.0 / GetViewScale() : 1.0;
+
+    /// <summary>
+    /// Values captured when dragging the edge between two neighboring sections: the sections, their
+    /// owners, the pointer's starting X, both starting ratios with their sum, and the width they
+    /// share.
+    /// </summary>
+    record SectionResizeState(
+        Section Left,
+        Section Right,
+        Element ParentElement,
+        StackElements ParentStack,
+        double StartX,
+        double StartLeftRatio,
+        double StartRightRatio,
+        double TotalRatio,
+        double AvailableWidth
+    );
+
+    /// <summary>
+    /// Values captured when dragging the boundary between an element and the next one in its row,
+    /// measured from the pointer's starting Y.
+    /// </summary>
+    record ElementResizeState(
+        Element Element,
+        Element NextElement,
+        StackElements ParentStack,
+        double StartY,
+        double StartElementRatio,
+        double StartNextRatio,
+        double TotalRatio
+    );
+
+    #region 设计器资源
+    static readonly BoolToFontWeightConverter _boolToFontWeightConverter = new BoolToFontWeightConverter();
+    static readonly BoolToFontStyleConverter _boolToFontStyleConverter = new BoolToFontStyleConverter();
+    static readonly TextAlignmentToHorizontalAlignmentConverter _textAlignmentToHorizontalAlignmentConverter = new TextAlignmentToHorizontalAlignmentConverter();
+
+    /// <summary>
+    /// Builds a new vertical VirtualizingStackPanel template each time the property is read.
+    /// </summary>
+    static ITemplate<Panel?> MainGridDesignerPreviewPanel => new FuncTemplate<Panel?>(() => new VirtualizingStackPanel
+    {
+        Name = "MainGridDesignerPreview",
+        CacheLength = 0.5,
+        Orientation = Orientation.Vertical
+    });
+    #endregion
+
+    #region 支持区块拖拽
+    private async void Df_PointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (sender is Control control && control.DataContext is Section section)
+        {
+            // A section can only be dragged when an ancestor control has an Element as its
+            // DataContext; otherwise nothing is recorded.
+            var parentElement = FindAncestorDataContext<Element>(control);
+            if (parentElement is { })
+            {
+                // 记录被拖拽的源数据
+                _dragSection = section;
+                _dragSourceElement = parentElement;
+
+                e.Pointer.Capture(null);
+                e.Handled = true;
+
+                var dragData = new DataObject();
+                dragData.Set("DragSection", section);
+
+                try
+                {
+                    // The drag result is not used, and a COMException is caught so this async void
+                    // handler does not throw.
+                    var result = await DragDrop.DoDragDrop(e, dragData, DragDropEffects.Move);
+                }
+                catch (COMException) { }
+            }
+        }
+    }
+    #endregion
+
+    #region 支持行拖拽
+    async void StackBtn_PointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (sender is TextBlock tb && DataContext is MainWindowViewModel vm && tb.DataContext is StackElements stack)
+        {
+            _dragStackIndex = vm.ListStackElements.IndexOf(stack);
+            // IndexOf returns -1 for a row not in the list, so the handler returns before setting
+            // any drag state.
+            if (_dragStackIndex is null or < 0) return;
+
+            _isDraggingStack = true;
+
+            // ContainerFromIndex can give no container, and then the row is dragged without an
+            // outline.
+            var listItem = MainGridListBox.ContainerFromIndex(_dragStackIndex.Value) as ListBoxItem;
+            var rowBorder = listItem != null ? FindStackRootBorder(listItem) : null;
+            if (rowBorder != null)
+            {
+                rowBorder.Classes.Add("stack-dragover");
+                _dragSourceBorder = rowBorder;
+            }
+
+            e.Pointer.Capture(null);
+            e.Handled = true;
+
+            var dragData = new DataObject();
+            dragData.Set("DragStackIndex", _dragStackIndex.Value);
+
+            try
+            {
+                await DragDrop.DoDragDrop(e, dragData, DragDropEffects.Move);
+            }
+            catch (COMException) { }
+            finally
+            {
+                // This cleanup runs after a finished, cancelled or failed drag.
+                _isDraggingStack = false;
+                _dragStackIndex = null;
+                ClearDragSourceOutline();
+                ClearStackDropVisual();
+                StopAutoScroll();
+            }
+        }
+    }
+    #endregion
+
+    /// <summary>
+    /// Returns the outer Border and registers four named parts in the given scope. Content bindings
+    /// have no explicit source, so they follow whatever data context the returned control inherits.
+    /// </summary>
+    private Control BuildSectionView(Section? section, INameScope scope)
+    {
+        var sectionBorder = new Border
+        {
+            Name = "SectionBorder",
+            Padding = new Thickness(0),
+            MinWidth = 1,
+            ClipToBounds = true,
+            CornerRadius = new CornerRadius(5)
+        };
+        scope.Register("SectionBorder", sectionBorder);
+        sectionBorder.Bind(Border.BackgroundProperty, new DynamicResourceExtension("SectionBackground"));
+        // The view width tracks the model's Width, so changing Width on the model resizes the
+        // section. MinWidth 1 stops it from collapsing to zero.
+        sectionBorder.Bind(Layoutable.WidthProperty, new Binding("Width"));
+        // Makes the border a drop target. Its DragOver and Drop handlers both accept only
+        // format-paint data whose size the view model approves.
+        DragDrop.SetAllowDrop(sectionBorder, true);
+        sectionBorder.AddHandler(DragDrop.DropEvent, OnSectionDrop);
+        sectionBorder.AddHandler(DragDrop.DragOverEvent, OnSectionDragOver);
+
+        var root = new Grid();
+        sectionBorder.Child = root;
+
+        var rotationHost = new LayoutTransformControl();
+        root.Children.Add(rotationHost);
+        var rotation = new RotateTransform();
+        // The binding uses rotationHost as its source with a DataContext path, so the angle
+        // follows the Rotation of the host's inherited data context. As a layout transform, the
+        // rotation changes the measured bounds; a 90-degree turn swaps the content's width and
+        // height during layout.
+        rotation.Bind(RotateTransform.AngleProperty, new Binding("DataContext.Rotation") { Source = rotationHost });
+        rotationHost.LayoutTransform = rotation;
+
+        var content = new Panel();
+        rotationHost.Child = content;
+
+        // The `as` cast yields null if the resource is not a converter. The alignment bindings
+        // then pass TextAlignment through unconverted.
+        var alignmentConverter = this.FindResource("TextAlignmentToHorizontalAlignmentConverter") as IValueConverter;
+
+        var imageBorder = new Border();
+        content.Children.Add(imageBorder);
+        imageBorder.Bind(Decorator.PaddingProperty, new Binding("Padding"));
+        var image = new Image { Stretch = Stretch.Uniform };
+        imageBorder.Child = image;
+        // The picture is hidden whenever Image is null, so an empty section shows no image area.
+        image.Bind(Visual.IsVisibleProperty, new Binding("Image") { Converter = ObjectConverters.IsNotNull });
+        image.Bind(Image.SourceProperty, new Binding("Image"));
+        image.Bind(Layoutable.HorizontalAlignmentProperty, new Binding("TextAlignment") { Converter = alignmentConverter });
+        image.Bind(Layoutable.VerticalAlignmentProperty, new Binding("VerticalAlignment"));
+
+        var textBox = new TextBox
+        {
+            AcceptsReturn = true,
+            ClipToBounds = true,
+            HorizontalContentAlignment = HorizontalAlignment.Stretch
+        };
+        textBox.Classes.Add("section_text");
+        content.Children.Add(textBox);
+        textBox.Bind(Visual.IsVisibleProperty, new Binding("ShowText"));
+        // Line height equals font size, so a FontSize of 14 gives 14-pixel lines.
+        textBox.Bind(TextBox.LineHeightProperty, new Binding("FontSize"));
+        textBox.Bind(TextBox.TextProperty, new Binding("Text"));
+        textBox.Bind(TemplatedControl.FontFamilyProperty, new Binding("FontFamily"));
+        textBox.Bind(TemplatedControl.FontSizeProperty, new Binding("FontSize"));
+        textBox.Bind(TemplatedControl.FontWeightProperty, new Binding("IsBold") { Converter = this.FindResource("BoolToFontWeightConverter") as IValueConverter });
+        textBox.Bind(TemplatedControl.FontStyleProperty, new Binding("IsItalic") { Converter = this.FindResource("BoolToFontStyleConverter") as IValueConverter });
+        textBox.Bind(TextBox.TextAlignmentProperty, new Binding("TextAlignment"));
+        textBox.Bind(TextBox.VerticalContentAlignmentProperty, new Binding("VerticalAlignment"));
+        // Both scrollbars are hidden, so text that overflows is cut off by ClipToBounds instead of
+        // scrolling.
+        ScrollViewer.SetVerticalScrollBarVisibility(textBox, ScrollBarVisibility.Hidden);
+        ScrollViewer.SetHorizontalScrollBarVisibility(textBox, ScrollBarVisibility.Hidden);
+        // Focusing the text makes this section the view model's selected section.
+        textBox.AddHandler(GotFocusEvent, OnSectionGotFocus);
+
+        var svgBorder = new Border();
+        content.Children.Add(svgBorder);
+        svgBorder.Bind(Decorator.PaddingProperty, new Binding("Padding"));
+        var svgBox = new Viewbox { Stretch = Stretch.Uniform };
+        svgBorder.Child = svgBox;
+        svgBox.Bind(Layoutable.HorizontalAlignmentProperty, new Binding("TextAlignment") { Converter = alignmentConverter });
+        svgBox.Bind(Layoutable.VerticalAlignmentProperty, new Binding("VerticalAlignment"));
+        svgBox.Bind(Visual.IsVisibleProperty, new Binding("ShowSvg"));
+        // The window's markup asset URI is passed as the graphic's base URI. The fixed 512 by 512
+        // size is scaled uniformly by the Viewbox to fit the padded area.
+        var svg = new Avalonia.Svg.Skia.Svg(new Uri("avares://MultiTables/Views/MainWindow.axaml"))
+        {
+            Width = 512,
+            Height = 512
+        };
+        svgBox.Child = svg;
+        svg.Bind(Avalonia.Svg.Skia.Svg.SourceProperty, new Binding("SvgSource"));
+
+        // The overlay is not hit-testable, so clicks and text input pass through to the content
+        // beneath it.
+        var selectionBorder = new Border
+        {
+            BorderBrush = new SolidColorBrush(Color.FromUInt32(0xFF6F63FF)).ToImmutable(),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(5),
+            Background = new SolidColorBrush(Color.FromUInt32(0x336F63FF)).ToImmutable(),
+            IsHitTestVisible = false
+        };
+        root.Children.Add(selectionBorder);
+        selectionBorder.Bind(Visual.IsVisibleProperty, new Binding("IsSelected"));
+
+        // The grip sits at the top-left corner with ZIndex 10, above the content and the overlay.
+        // Its absolute (0,0) transform origin makes scaling grow from that corner, so the grip
+        // stays anchored there.
+        var dragHandle = new Border
+        {
+            Name = "DragHandle",
+            HorizontalAlignment = HorizontalAlignment.Left,
+            VerticalAlignment = VerticalAlignment.Top,
+            Width = 18,
+            Height = 18,
+            ZIndex = 10,
+            Cursor = new Cursor(StandardCursorType.SizeAll),
+            Background = Brushes.Transparent,
+            RenderTransformOrigin = new RelativePoint(0, 0, RelativeUnit.Absolute)
+        };
+        scope.Register("DragHandle", dragHandle);
+        dragHandle.Classes.Add("drag-handle");
+        root.Children.Add(dragHandle);
+        dragHandle.AddHandler(PointerPressedEvent, OnDragHandlePointerPressed);
+        var dragHandleScale = new ScaleTransform();
+        // Source is the window itself, so HandleScale comes from the window's data context rather
+        // than the section. Both axes share the same value.
+        dragHandleScale.Bind(ScaleTransform.ScaleXProperty, new Binding("DataContext.InverseViewScale") { Source = this });
+        dragHandleScale.Bind(ScaleTransform.ScaleYProperty, new Binding("DataContext.InverseViewScale") { Source = this });
+        dragHandle.RenderTransform = dragHandleScale;
+        dragHandle.Child = new Projektanker.Icons.Avalonia.Icon
+        {
+            Value = "fa-solid fa-grip-vertical",
+            FontSize = 10,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+
+        // The strip is 8 wide with a -4 right margin, which shifts it 4 pixels right of the grid's
+        // right edge. ZIndex 20 keeps it above the grip.
+        var resizeHandle = new Border
+        {
+            Name = "SectionResizeHandle",
+            Width = 8,
+            Margin = new Thickness(0, 0, -4, 0),
+            HorizontalAlignment = HorizontalAlignment.Right,
+            VerticalAlignment = VerticalAlignment.Stretch,
+            Cursor = new Cursor(StandardCursorType.SizeWestEast),
+            Background = Brushes.Transparent,
+            ZIndex = 20
+        };
+        scope.Register("SectionResizeHandle", resizeHandle);
+        root.Children.Add(resizeHandle);
+        // Pressed, moved and released together form one drag-resize gesture on this strip.
+        resizeHandle.AddHandler(PointerPressedEvent, OnSectionResizePressed);
+        resizeHandle.AddHandler(PointerMovedEvent, OnSectionResizeMoved);
+        resizeHandle.AddHandler(PointerReleasedEvent, OnSectionResizeReleased);
+        // With the default centre origin, the strip scales about its middle, unlike the grip.
+        var resizeHandleScale = new ScaleTransform();
+        resizeHandleScale.Bind(ScaleTransform.ScaleXProperty, new Binding("DataContext.InverseViewScale") { Source = this });
+        resizeHandleScale.Bind(ScaleTransform.ScaleYProperty, new Binding("DataContext.InverseViewScale") { Source = this });
+        resizeHandle.RenderTransform = resizeHandleScale;
+        // The bar is transparent and ignores hits, so all pointer input lands on the surrounding
+        // strip. It is registered so it can be located by name.
+        var resizeHandleBar = new Border
+        {
+            Name = "SectionResizeHandleBar",
+            Width = 2,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Stretch,
+            Background = Brushes.Transparent,
+            IsHitTestVisible = false
+        };
+        scope.Register("SectionResizeHandleBar", resizeHandleBar);
+        resizeHandle.Child = resizeHandleBar;
+
+        return sectionBorder;
+    }
+
+
+    /// <summary>
+    /// Each call builds a separate tree that shares no controls with earlier calls, and it sets no
+    /// data context.
+    /// </summary>
+    private Control CreateStackElementView()
+    {
+        // FindAncestor walks up from the bound control to the nearest ancestor of the given type,
+        // so a path like "DataContext.X" reads that ancestor's data context instead of the block's
+        // own.
+        static Binding AncestorBinding(Type ancestorType, string path) => new Binding(path)
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = ancestorType }
+        };
+
+        // ZIndex 100 draws the marker above the block's content in the shared cell. Because it is
+        // not hit-test visible, pointer presses pass through to the handle and buttons underneath.
+        static Border CreateDropIndicator(string styleClass, string visibilityPath)
+        {
+            var indicator = new Border
+            {
+                ZIndex = 100,
+                IsHitTestVisible = false
+            };
+            indicator.Classes.Add(styleClass);
+            // A leading "!" in the path negates the bool, so the top/bottom pair shows for
+            // vertical stacks and the left/right pair shows otherwise, never both.
+            indicator.Bind(Visual.IsVisibleProperty, new Binding(visibilityPath));
+            return indicator;
+        }
+
+        var stackRootBorder = new Border { Name = "StackRootBorder" };
+        var rootGrid = new Grid();
+        stackRootBorder.Child = rootGrid;
+
+        var topIndicator = CreateDropIndicator("stack-drop-indicator", "IsVertical");
+        topIndicator.Height = 6;
+        topIndicator.HorizontalAlignment = HorizontalAlignment.Stretch;
+        topIndicator.VerticalAlignment = VerticalAlignment.Top;
+        // A 6 px marker with a -3 margin sits centred on the border's edge, half outside and half
+        // inside, and is inset 4 px from the corners; the other three markers mirror this.
+        topIndicator.Margin = new Thickness(4, -3, 4, 0);
+        rootGrid.Children.Add(topIndicator);
+
+        var bottomIndicator = CreateDropIndicator("stack-drop-indicator-last", "IsVertical");
+        bottomIndicator.Height = 6;
+        bottomIndicator.HorizontalAlignment = HorizontalAlignment.Stretch;
+        bottomIndicator.VerticalAlignment = VerticalAlignment.Bottom;
+        bottomIndicator.Margin = new Thickness(4, 0, 4, -3);
+        rootGrid.Children.Add(bottomIndicator);
+
+        var leftIndicator = CreateDropIndicator("stack-drop-indicator", "!IsVertical");
+        leftIndicator.Width = 6;
+        leftIndicator.VerticalAlignment = VerticalAlignment.Stretch;
+        leftIndicator.HorizontalAlignment = HorizontalAlignment.Left;
+        leftIndicator.Margin = new Thickness(-3, 4, 0, 4);
+        rootGrid.Children.Add(leftIndicator);
+
+        var rightIndicator = CreateDropIndicator("stack-drop-indicator-last", "!IsVertical");
+        rightIndicator.Width = 6;
+        rightIndicator.VerticalAlignment = VerticalAlignment.Stretch;
+        rightIndicator.HorizontalAlignment = HorizontalAlignment.Right;
+        rightIndicator.Margin = new Thickness(0, 4, -3, 4);
+        rootGrid.Children.Add(rightIndicator);
+
+        // This grid is added after the markers, but their ZIndex still keeps them on top. The
+        // handle takes row 0 and the body takes row 1.
+        var contentGrid = new Grid { RowDefinitions = new RowDefinitions("*,*") };
+        rootGrid.Children.Add(contentGrid);
+
+        // LineHeight equal to Height centres the single line vertically. The transparent
+        // background makes the whole 30×30 square hit-testable, not just the digits. The +10/-10
+        // margins shift the handle 10 px down without changing the row space it takes.
+        var dragHandle = new TextBlock
+        {
+            Width = 30,
+            Height = 30,
+            LineHeight = 30,
+            TextAlignment = TextAlignment.Center,
+            Background = Brushes.Transparent,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            FontSize = 12,
+            FontWeight = FontWeight.Bold,
+            Margin = new Thickness(0, 10, 0, -10)
+        };
+        Grid.SetRow(dragHandle, 0);
+        dragHandle.Bind(TextBlock.TextProperty, new Binding("Index"));
+        dragHandle.Classes.Add("stack-drag-handle");
+        // Direct covers PointerEntered/PointerExited, which do not bubble, and Bubble covers
+        // PointerPressed.
+        dragHandle.AddHandler(PointerPressedEvent, OnStackElementPointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        dragHandle.AddHandler(PointerEnteredEvent, OnStackElementHandlePointerEntered, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        dragHandle.AddHandler(PointerExitedEvent, OnStackElementHandlePointerExited, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        contentGrid.Children.Add(dragHandle);
+
+        // Column 0 holds only the checkbox, in row 1 beside the contents. Column 1 stacks the
+        // header, the contents and the button row, and cells (0,0) and (2,0) stay empty.
+        var bodyGrid = new Grid
+        {
+            RowDefinitions = new RowDefinitions("Auto,Auto,Auto"),
+            ColumnDefinitions = new ColumnDefinitions("Auto,Auto"),
+            Margin = new Thickness(10, 0, 10, 10)
+        };
+        Grid.SetRow(bodyGrid, 1);
+        contentGrid.Children.Add(bodyGrid);
+
+        var selectPanel = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+        Grid.SetRow(selectPanel, 1);
+        Grid.SetColumn(selectPanel, 0);
+        bodyGrid.Children.Add(selectPanel);
+
+        var selectCheckBox = new CheckBox();
+        ToolTip.SetTip(selectCheckBox, Strings.SelectItem_ToolTip);
+        selectCheckBox.Classes.Add("chk_box_select_print");
+        // These controls are siblings of the inner presenter, not inside it, so the nearest
+        // ItemsControl found is one above the returned border. FallbackValue false keeps the box
+        // hidden when no such ancestor or property resolves.
+        var selectVisibilityBinding = AncestorBinding(typeof(ItemsControl), "DataContext.IsPrintSelectionMode");
+        selectVisibilityBinding.FallbackValue = false;
+        selectCheckBox.Bind(Visual.IsVisibleProperty, selectVisibilityBinding);
+        // CheckBox.IsChecked binds two-way by default, so ticking the box writes
+        // IsSelectedForPrint on the block.
+        selectCheckBox.Bind(CheckBox.IsCheckedProperty, new Binding("IsPrinting"));
+        selectPanel.Children.Add(selectCheckBox);
+
+        var headerGrid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
+            Margin = new Thickness(1)
+        };
+        Grid.SetRow(headerGrid, 0);
+        Grid.SetColumn(headerGrid, 1);
+        bodyGrid.Children.Add(headerGrid);
+
+        var lengthPanel = new StackPanel
+        {
+            VerticalAlignment = VerticalAlignment.Bottom,
+            Orientation = Orientation.Vertical
+        };
+        Grid.SetColumn(lengthPanel, 0);
+        // The "!" negation hides the length editor while preview mode is on. Unlike the checkbox
+        // binding, this one has no fallback value.
+        lengthPanel.Bind(Visual.IsVisibleProperty, AncestorBinding(typeof(ItemsControl), "!DataContext.IsPreviewMode"));
+        headerGrid.Children.Add(lengthPanel);
+
+        var lengthLabel = new TextBlock { Text = Strings.Length };
+        lengthLabel.Classes.Add("base_label");
+        lengthPanel.Children.Add(lengthLabel);
+
+        // Values are clamped to 5–1000. "0.#" shows at most one decimal, so 12 displays as "12"
+        // and 12.5 as "12.5".
+        var lengthUpDown = new NumericUpDown
+        {
+            Minimum = 5,
+            Maximum = 1000,
+            FormatString = "0.#",
+            Increment = 1,
+            MinWidth = 32,
+            MinHeight = 1
+        };
+        // The converter is looked up once from this window's resources while the tree is built,
+        // not from the block's own scope.
+        lengthUpDown.Bind(NumericUpDown.ValueProperty, new Binding("Width")
+        {
+            Converter = (IValueConverter?)this.FindResource("NullableIntConverter"),
+            ConverterParameter = "10"
+        });
+        lengthPanel.Children.Add(lengthUpDown);
+
+        var deletePanel = new StackPanel { VerticalAlignment = VerticalAlignment.Bottom };
+        // In the Auto,*,Auto header the star column absorbs the spare width, which pushes delete
+        // to the right edge and keeps length at the left.
+        Grid.SetColumn(deletePanel, 2);
+        headerGrid.Children.Add(deletePanel);
+
+        var deleteButton = new Button();
+        ToolTip.SetTip(deleteButton, Strings.DeleteItem_ToolTip);
+        deleteButton.Classes.Add("format-btn");
+        deleteButton.Classes.Add("fnt_size_20");
+        Attached.SetIcon(deleteButton, "fa-regular fa-trash-can");
+        // DeleteCommand comes from the block's own data context and gets no parameter.
+        deleteButton.Bind(Button.CommandProperty, new Binding("DeleteElement"));
+        deletePanel.Children.Add(deleteButton);
+
+        var zoomHost = new LayoutTransformControl
+        {
+            Margin = new Thickness(1, 0, 1, 0),
+            Padding = new Thickness(1)
+        };
+        Grid.SetRow(zoomHost, 1);
+        Grid.SetColumn(zoomHost, 1);
+        bodyGrid.Children.Add(zoomHost);
+
+        var zoomTransform = new ScaleTransform();
+        // X and Y each get their own binding instance, so one Zoom value scales both axes equally
+        // (1.5 gives 150%). The transform is not part of the visual tree, so DefaultAnchor gives
+        // the ancestor search zoomHost as its starting point.
+        var scaleXBinding = AncestorBinding(typeof(Window), "DataContext.ViewScale");
+        scaleXBinding.DefaultAnchor = new WeakReference(zoomHost);
+        zoomTransform.Bind(ScaleTransform.ScaleXProperty, scaleXBinding);
+        var scaleYBinding = AncestorBinding(typeof(Window), "DataContext.ViewScale");
+        scaleYBinding.DefaultAnchor = new WeakReference(zoomHost);
+        zoomTransform.Bind(ScaleTransform.ScaleYProperty, scaleYBinding);
+        // As a layout transform, the scale changes the size reserved in layout, so the button row
+        // moves with the zoom.
+        zoomHost.LayoutTransform = zoomTransform;
+
+        // Pixel snapping is turned off for element positions, and children extending past the
+        // bound Width/Height are not clipped.
+        var elementsPresenter = new ItemsControl
+        {
+            UseLayoutRounding = false,
+            ClipToBounds = false
+        };
+        zoomHost.Child = elementsPresenter;
+        elementsPresenter.Classes.Add("elements-presenter");
+        elementsPresenter.Bind(ItemsControl.ItemsSourceProperty, new Binding("ElementsList"));
+        elementsPresenter.Bind(Layoutable.WidthProperty, new Binding("VisualWidth"));
+        elementsPresenter.Bind(Layoutable.HeightProperty, new Binding("VisualHeight"));
+        elementsPresenter.ItemsPanel = new FuncTemplate<Panel?>(CreateElementsPanel);
+        // The template ignores the item and builds a fresh element view each time; the item itself
+        // becomes that view's data context.
+        elementsPresenter.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateElementView());
+
+        // The 28 px right margin keeps this button clear of the clone button, which shares the
+        // cell at the right edge.
+        var addRowButton = new Button { Margin = new Thickness(0, 0, 28, 0) };
+        Grid.SetRow(addRowButton, 2);
+        Grid.SetColumn(addRowButton, 1);
+        ToolTip.SetTip(addRowButton, Strings.AddNewRow_ToolTip);
+        addRowButton.Classes.Add("btn_plus_underline");
+        Attached.SetIcon(addRowButton, "fa-solid fa-plus");
+        addRowButton.Bind(Button.CommandProperty, new Binding("AddRowCommand"));
+        bodyGrid.Children.Add(addRowButton);
+
+        var cloneButton = new Button { HorizontalAlignment = HorizontalAlignment.Right };
+        Grid.SetRow(cloneButton, 2);
+        Grid.SetColumn(cloneButton, 1);
+        ToolTip.SetTip(cloneButton, Strings.CloningItem_ToolTip);
+        cloneButton.Classes.Add("format-btn");
+        Attached.SetIcon(cloneButton, "fa-regular fa-clone");
+        cloneButton.Bind(Button.CommandProperty, AncestorBinding(typeof(ItemsControl), "DataContext.CopyStackElement"));
+        // An empty Binding passes the block's own data context as the parameter, so the ancestor's
+        // single command knows which block to clone.
+        cloneButton.Bind(Button.CommandParameterProperty, new Binding());
+        bodyGrid.Children.Add(cloneButton);
+
+        // Only the outer border is returned. Its bindings resolve once a data context and
+        // ancestors reach it.
+        return stackRootBorder;
     }
 }

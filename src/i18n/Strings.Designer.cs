@@ -41,6 +41,13 @@ namespace MultiTables.i18n
                 return ResourceManager.GetString("AboutDescription", resourceCulture);
             }
         }
+        public static string ElegirUrl
+        {
+            get
+            {
+                return ResourceManager.GetString("ElegirUrl", resourceCulture);
+            }
+        }
         public static string AboutProgram_WindowTitle
         {
             get
