@@ -152,3 +152,15 @@ public class TextAlignmentToHorizontalAlignmentConverter : IValueConverter
     public object ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) =>
         throw new NotSupportedException();
 }
+
+public class NullOrEmptyToValueConverter : IValueConverter
+{
+    /// <summary>
+    /// A null or empty string shows the converter parameter instead; any other value passes through.
+    /// </summary>
+    public object? Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) =>
+        value is null || value as string == "" ? parameter : value;
+
+    public object ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) =>
+        throw new NotSupportedException();
+}
