@@ -23,7 +23,9 @@ namespace MultiTables.Services
         private readonly HttpClient _httpClient;
         private readonly string _owner;
         private readonly string _repo;
-        private const string GitHubApiBaseUrl = "https://api.github.com/repos/";
+        // The MULTITABLES_GITHUB_API setting points the service at another server, such as a local one.
+        private static readonly string GitHubApiBaseUrl =
+            Environment.GetEnvironmentVariable("MULTITABLES_GITHUB_API") ?? "https://api.github.com/repos/";
 
         public GitHubApiService(HttpClient httpClient, string owner, string repo)
         {
