@@ -79,6 +79,9 @@ public class PrinterService
     /// </summary>
     private static double GetPrinterDotsPerMm(string printerName)
     {
+        // gdi32 exists on Windows only; elsewhere the same 8 dots per mm default applies.
+        if (!OperatingSystem.IsWindows())
+            return 8.0;
         var hdc = CreateDC("WINSPOOL", printerName, null, IntPtr.Zero);
 
         if (hdc == IntPtr.Zero)
