@@ -27,7 +27,7 @@ public static class BitmapContentHash
             return box.Value;
 
         int h = Compute(bitmap);
-        _cache.Add(bitmap, new Box(h));
+        _cache.AddOrUpdate(bitmap, new Box(h));
         return h;
     }
 
