@@ -7,6 +7,9 @@ using MultiTables.Stubs;
 
 [assembly: AvaloniaTestApplication(typeof(MultiTables.Tests.TestApp))]
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+// One app for all tests: the program renders stack images in the background, and that work must
+// not outlive a per-test app.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace MultiTables.Tests;
 

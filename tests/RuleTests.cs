@@ -1,0 +1,57 @@
+using Avalonia.Headless.XUnit;
+using Microsoft.Extensions.DependencyInjection;
+using MultiTables.Enums;
+using MultiTables.Services;
+using Xunit;
+using static MultiTables.Tests.TestApp;
+
+namespace MultiTables.Tests;
+
+/// <summary>The rules and branches the jobs rest on.</summary>
+public class RuleTests
+{
+    [AvaloniaFact]
+    public void Klemme_numbers_follow_direction_mirror_padding_and_clamps()
+    {
+        var generator = App.CreateServices().GetRequiredService<IKlemmeGeneratorService>();
+        string[] Texts(KlemmeGenerateOptions o) =>
+            generator.Generate(o).SelectMany(s => s.ElementsList).Select(e => e.Sections[0].Text).ToArray();
+
+        var horizontal = new KlemmeGenerateOptions
+        {
+            Direction = KlemmeDirection.Horizontal, Mirror = KlemmeMirror.Both,
+            Rows = 2, Columns = 2, Step = 0, NumberPadding = 2, Suffix = "A",
+        };
+        // Columns hold rows; Both mirrors reverse both indexes, and step 0 counts as 1.
+        Assert.Equal(new[] { "04A", "02A", "03A", "01A" }, Texts(horizontal));
+        Assert.Equal(new KlemmeMarkingRange(1, 4, 4, 4), generator.GetMarkingRange(horizontal));
+
+        var single = new KlemmeGenerateOptions { Direction = KlemmeDirection.SingleRow, Rows = 3, Columns = 3, StartNumber = 7 };
+        Assert.Equal(new[] { "7", "8", "9" }, Texts(single));
+        Assert.Equal(new KlemmeMarkingRange(7, 9, 3, 3), generator.GetMarkingRange(single));
+
+        var same = new KlemmeGenerateOptions { Direction = KlemmeDirection.Same, Rows = 2, Columns = 2, Mirror = KlemmeMirror.Vertical };
+        Assert.Equal(new[] { "1", "1", "2", "2" }, Texts(same));
+        Assert.Equal(new KlemmeMarkingRange(1, 2, 2, 4), generator.GetMarkingRange(same));
+    }
+
+    [AvaloniaFact]
+    public async Task Undo_history_skips_edits_that_end_unchanged_and_drops_redo_on_a_new_edit()
+    {
+        var vm = App.CreateServices().GetRequiredService<MultiTables.ViewModels.MainWindowViewModel>();
+        var height = vm.ElHeight;
+        vm.ElHeight = height + 5;
+        vm.ElHeight = height;
+        await Task.Delay(500);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.False(vm.CanUndo);
+
+        vm.AddNewElement.Execute(null!).Subscribe();
+        await Until(() => vm.CanUndo);
+        vm.ExecuteUndo();
+        Assert.True(vm.CanRedo);
+        vm.ElHeight = height + 5;
+        await Until(() => vm.CanUndo);
+        Assert.False(vm.CanRedo);
+    }
+}
