@@ -2,6 +2,8 @@ using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
 using MultiTables.Enums;
 using MultiTables.Services;
+using MultiTables.ViewModels;
+using NPOI.XSSF.UserModel;
 using Xunit;
 using static MultiTables.Tests.TestApp;
 
@@ -38,7 +40,7 @@ public class RuleTests
     [AvaloniaFact]
     public async Task Undo_history_skips_edits_that_end_unchanged_and_drops_redo_on_a_new_edit()
     {
-        var vm = App.CreateServices().GetRequiredService<MultiTables.ViewModels.MainWindowViewModel>();
+        var vm = App.CreateServices().GetRequiredService<MainWindowViewModel>();
         var height = vm.ElHeight;
         vm.ElHeight = height + 5;
         vm.ElHeight = height;
@@ -53,5 +55,21 @@ public class RuleTests
         vm.ElHeight = height + 5;
         await Until(() => vm.CanUndo);
         Assert.False(vm.CanRedo);
+    }
+
+    [AvaloniaFact]
+    public void Excel_address_reads_down_its_column_until_an_empty_cell_and_rejects_bad_addresses()
+    {
+        var workbook = new XSSFWorkbook();
+        workbook.CreateSheet("First");
+        var sheet = workbook.CreateSheet("Terminals");
+        foreach (var (row, value) in new[] { (1, "X1"), (2, "X2"), (4, "X4") })
+            sheet.CreateRow(row).CreateCell(27).SetCellValue(value);
+        var picker = App.CreateServices().GetRequiredService<ExcelCellPickerWindowViewModel>();
+        picker.FileExcel = workbook;
+
+        Assert.Equal(new[] { "X1", "X2" }, picker.ReadValues("=terminals!ab2"));
+        foreach (var bad in new[] { " ", "AB2", "Terminals!AB", "Terminals!2", "Terminals!AB2x", "Missing!AB2" })
+            Assert.Empty(picker.ReadValues(bad));
     }
 }

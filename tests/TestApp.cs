@@ -29,7 +29,8 @@ public static class TestApp
         Environment.SetEnvironmentVariable("MULTITABLES_PRINTER_DIR", PrinterDir);
         var bin = Directory.CreateDirectory(Path.Combine(Root, "bin")).FullName;
         var lpstat = Path.Combine(bin, "lpstat");
-        File.WriteAllText(lpstat, "#!/bin/sh\necho 'printer GoDEX_G500 is idle.  enabled'\necho 'printer Office_Laser is idle.  enabled'\n");
+        File.WriteAllText(lpstat, "#!/bin/sh\necho 'printer GoDEX_G500 is idle.  enabled'\necho 'printer Office_Laser is idle.  enabled'\n"
+            + "echo 'printer GoDEX_Old disabled since Fri 25 Dec 2026 -'\necho 'printer GoDEX_EZ now printing GoDEX_EZ-7.  enabled'\n");
         File.SetUnixFileMode(lpstat, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
         Updates = new UpdateServer("99.0.0");

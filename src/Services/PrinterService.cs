@@ -404,8 +404,8 @@ public class PrinterService
             var name = parts[1];
             // lpstat -p lines look like 'printer NAME is idle.  enabled since …' or 'printer NAME
             // now printing JOB'. The state is the word after 'is' without its full stop, or
-            // otherwise the third word. The phrase 'now
-            // printing' anywhere in the line also counts as online.
+            // otherwise the third word. The phrase 'now printing' anywhere in the line also counts
+            // as online.
             var stateToken = parts[2].Equals("is", StringComparison.OrdinalIgnoreCase)
                 ? (parts.Length > 3 ? parts[3].TrimEnd('.').ToLowerInvariant() : "")
                 : parts[2].ToLowerInvariant();
