@@ -72,4 +72,16 @@ public class RuleTests
         foreach (var bad in new[] { " ", "AB2", "Terminals!AB", "Terminals!2", "Terminals!AB2x", "Missing!AB2" })
             Assert.Empty(picker.ReadValues(bad));
     }
+
+    [AvaloniaFact]
+    public async Task Update_reports_a_missing_release_and_a_failed_download()
+    {
+        var update = new UpdateViewModel(new GitHubApiService(new HttpClient(), "owner", "repo/moved"), new FileDownloaderService());
+        await update.CheckForUpdateAsync();
+        Assert.False(update.IsUpdateAvailable);
+        Assert.Equal(MultiTables.i18n.Strings.UpdateStatusMessage_ConnectionError, update.StatusMessage);
+
+        await update.StartUpdateProcessAsync("99.0.0", Updates!.BaseUrl + "owner/repo/missing", Path.Combine(Root, "missing.bin"));
+        Assert.Equal(MultiTables.i18n.Strings.UpdateStatusMessage_DownloadingError, update.StatusMessage);
+    }
 }
