@@ -281,7 +281,7 @@ public class JobTests
         about.Close();
     }
 
-    private static string SaveSvg(string name)
+    internal static string SaveSvg(string name)
     {
         var path = Path.Combine(Root, name);
         File.WriteAllText(path, "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"10\" height=\"10\"><rect width=\"5\" height=\"5\"/></svg>");

@@ -1,6 +1,8 @@
+using System.Text.Json;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
 using MultiTables.Enums;
+using MultiTables.Models;
 using MultiTables.Services;
 using MultiTables.ViewModels;
 using NPOI.XSSF.UserModel;
@@ -83,5 +85,37 @@ public class RuleTests
 
         await update.StartUpdateProcessAsync("99.0.0", Updates!.BaseUrl + "owner/repo/missing", Path.Combine(Root, "missing.bin"));
         Assert.Equal(MultiTables.i18n.Strings.UpdateStatusMessage_DownloadingError, update.StatusMessage);
+    }
+
+    [AvaloniaFact]
+    public async Task Project_load_keeps_media_drops_bad_image_data_and_ignores_an_empty_project()
+    {
+        var vm = App.CreateServices().GetRequiredService<MainWindowViewModel>();
+        vm.AddNewElement.Execute(null!).Subscribe();
+        vm.AddNewElement.Execute(null!).Subscribe();
+        Section Media(MainWindowViewModel m, int i) => m.ListStackElements[i].ElementsList[0].Sections[0];
+        Media(vm, 0).ImagePath = JobTests.SaveSvg("saved.svg");
+        var png = Path.Combine(Root, "saved.png");
+        MatrixCodeGenerator.GenerateCode("saved", MatrixCodeType.QRCode, 32).Save(png);
+        Media(vm, 1).ImagePath = png;
+        vm.PathProject = Path.Combine(Root, "media.fenvarex");
+        await vm.SaveToFile();
+        var (svg, size) = (Media(vm, 0).SvgContent, Media(vm, 1).ImageBitmap!.PixelSize);
+
+        var other = App.CreateServices().GetRequiredService<MainWindowViewModel>();
+        await other.LoadFromFile(vm.PathProject);
+        Assert.Equal((true, svg), (Media(other, 0).IsSvg, Media(other, 0).SvgContent));
+        Assert.Equal(size, Media(other, 1).ImageBitmap!.PixelSize);
+
+        var dto = StackSerializer.FromJson(File.ReadAllText(vm.PathProject))!;
+        dto.Images.ForEach(image => image.Data = "not base64");
+        File.WriteAllText(vm.PathProject, JsonSerializer.Serialize(dto));
+        await other.LoadFromFile(vm.PathProject);
+        Assert.Null(Media(other, 1).ImageBitmap);
+        Assert.True(Media(other, 0).IsSvg);
+
+        File.WriteAllText(vm.PathProject, "null");
+        await other.LoadFromFile(vm.PathProject);
+        Assert.Equal(2, other.ListStackElements.Count);
     }
 }
