@@ -118,4 +118,28 @@ public class RuleTests
         await other.LoadFromFile(vm.PathProject);
         Assert.Equal(2, other.ListStackElements.Count);
     }
+
+    [AvaloniaFact]
+    public async Task Selection_follows_single_toggle_and_range_presses_and_drops_removed_sections()
+    {
+        var vm = App.CreateServices().GetRequiredService<MainWindowViewModel>();
+        vm.AddNewElement.Execute(null!).Subscribe();
+        var element = vm.ListStackElements[0].ElementsList[0];
+        element.SectionsCount = 4;
+        var s = element.Sections.ToArray();
+
+        vm.OnSectionPressed(s[1], false, false);
+        vm.OnSectionPressed(s[3], false, true);
+        Assert.Equal((3, s[3]), (vm.SelectionCount, vm.ActiveSection));
+        vm.OnSectionPressed(s[0], true, true);
+        Assert.Equal((4, s[0]), (vm.SelectionCount, vm.ActiveSection));
+        vm.OnSectionPressed(s[0], true, false);
+        Assert.Equal((3, s[3]), (vm.SelectionCount, vm.ActiveSection));
+        vm.OnSectionPressed(s[0], false, true);
+        Assert.Equal((4, s[0]), (vm.SelectionCount, vm.ActiveSection));
+
+        element.SectionsCount = 2;
+        await Until(() => vm.SelectionCount == 2);
+        Assert.Same(s[0], vm.ActiveSection);
+    }
 }
