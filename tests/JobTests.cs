@@ -22,13 +22,13 @@ namespace MultiTables.Tests;
 /// <summary>One test per job of the designer, each through the services App.CreateServices joins.</summary>
 public class JobTests
 {
-    private static MainWindowViewModel NewMain(out ServiceProvider services)
+    internal static MainWindowViewModel NewMain(out ServiceProvider services)
     {
         services = App.CreateServices();
         return services.GetRequiredService<MainWindowViewModel>();
     }
 
-    private static Section FirstSection(StackElements stack) => stack.ElementsList[0].Sections[0];
+    internal static Section FirstSection(StackElements stack) => stack.ElementsList[0].Sections[0];
 
     [AvaloniaFact]
     public void Stacks_sections_and_elements_are_added_edited_reordered_and_deleted()

@@ -42,7 +42,7 @@ public class RuleTests
     [AvaloniaFact]
     public async Task Undo_history_skips_edits_that_end_unchanged_and_drops_redo_on_a_new_edit()
     {
-        var vm = App.CreateServices().GetRequiredService<MainWindowViewModel>();
+        var vm = JobTests.NewMain(out _);
         var height = vm.ElHeight;
         vm.ElHeight = height + 5;
         vm.ElHeight = height;
@@ -90,29 +90,30 @@ public class RuleTests
     [AvaloniaFact]
     public async Task Project_load_keeps_media_drops_bad_image_data_and_ignores_an_empty_project()
     {
-        var vm = App.CreateServices().GetRequiredService<MainWindowViewModel>();
+        var vm = JobTests.NewMain(out _);
         vm.AddNewElement.Execute(null!).Subscribe();
         vm.AddNewElement.Execute(null!).Subscribe();
-        Section Media(MainWindowViewModel m, int i) => m.ListStackElements[i].ElementsList[0].Sections[0];
-        Media(vm, 0).ImagePath = JobTests.SaveSvg("saved.svg");
+        JobTests.FirstSection(vm.ListStackElements[0]).ImagePath = JobTests.SaveSvg("saved.svg");
         var png = Path.Combine(Root, "saved.png");
         MatrixCodeGenerator.GenerateCode("saved", MatrixCodeType.QRCode, 32).Save(png);
-        Media(vm, 1).ImagePath = png;
+        JobTests.FirstSection(vm.ListStackElements[1]).ImagePath = png;
         vm.PathProject = Path.Combine(Root, "media.fenvarex");
         await vm.SaveToFile();
-        var (svg, size) = (Media(vm, 0).SvgContent, Media(vm, 1).ImageBitmap!.PixelSize);
+        var (svg, size) = (JobTests.FirstSection(vm.ListStackElements[0]).SvgContent,
+            JobTests.FirstSection(vm.ListStackElements[1]).ImageBitmap!.PixelSize);
 
-        var other = App.CreateServices().GetRequiredService<MainWindowViewModel>();
+        var other = JobTests.NewMain(out _);
         await other.LoadFromFile(vm.PathProject);
-        Assert.Equal((true, svg), (Media(other, 0).IsSvg, Media(other, 0).SvgContent));
-        Assert.Equal(size, Media(other, 1).ImageBitmap!.PixelSize);
+        var loadedSvg = JobTests.FirstSection(other.ListStackElements[0]);
+        Assert.Equal((true, svg), (loadedSvg.IsSvg, loadedSvg.SvgContent));
+        Assert.Equal(size, JobTests.FirstSection(other.ListStackElements[1]).ImageBitmap!.PixelSize);
 
         var dto = StackSerializer.FromJson(File.ReadAllText(vm.PathProject))!;
         dto.Images.ForEach(image => image.Data = "not base64");
         File.WriteAllText(vm.PathProject, JsonSerializer.Serialize(dto));
         await other.LoadFromFile(vm.PathProject);
-        Assert.Null(Media(other, 1).ImageBitmap);
-        Assert.True(Media(other, 0).IsSvg);
+        Assert.Null(JobTests.FirstSection(other.ListStackElements[1]).ImageBitmap);
+        Assert.True(JobTests.FirstSection(other.ListStackElements[0]).IsSvg);
 
         File.WriteAllText(vm.PathProject, "null");
         await other.LoadFromFile(vm.PathProject);
@@ -122,7 +123,7 @@ public class RuleTests
     [AvaloniaFact]
     public async Task Selection_follows_single_toggle_and_range_presses_and_drops_removed_sections()
     {
-        var vm = App.CreateServices().GetRequiredService<MainWindowViewModel>();
+        var vm = JobTests.NewMain(out _);
         vm.AddNewElement.Execute(null!).Subscribe();
         var element = vm.ListStackElements[0].ElementsList[0];
         element.SectionsCount = 4;
