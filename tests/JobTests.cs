@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using MultiTables.Enums;
 using MultiTables.Models;
@@ -77,6 +78,47 @@ public class JobTests
         window.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
         Assert.False(vm.ActiveSection.IsSvg);
         Assert.Null(vm.ActiveSection.ImagePath);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Canvas_sections_show_their_media_width_and_selection()
+    {
+        var vm = NewMain(out _);
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        vm.AddNewElement.Execute(null!).Subscribe();
+        var element = vm.ListStackElements[0].ElementsList[0];
+        element.SectionsCount = 2;
+        var (media, plain) = (element.Sections[0], element.Sections[1]);
+        var png = Path.Combine(Root, "canvas.png");
+        MatrixCodeGenerator.GenerateCode("png", MatrixCodeType.QRCode, 64).Save(png);
+        media.ImagePath = png;
+        Dispatcher.UIThread.RunJobs();
+
+        Border View(Section s) => window.GetVisualDescendants().OfType<Border>().Single(b => b.Name == "SectionBorder" && b.DataContext == s);
+        Border Overlay(Section s) => (Border)((Grid)View(s).Child!).Children[1];
+        var image = View(media).GetVisualDescendants().OfType<Image>().Single();
+        Assert.True(image.IsVisible);
+        Assert.Same(media.ImageBitmap, image.Source);
+        Assert.Equal(media.VisualWidth, View(media).Bounds.Width, 1);
+
+        var besideImage = View(media).TranslatePoint(new Point(6, 45), window)!.Value;
+        window.MouseDown(besideImage, MouseButton.Left);
+        window.MouseUp(besideImage, MouseButton.Left);
+        Assert.Same(media, vm.ActiveSection);
+        Assert.True(Overlay(media).IsVisible);
+        Assert.False(Overlay(plain).IsVisible);
+        media.ImagePath = SaveSvg("canvas.svg");
+        Dispatcher.UIThread.RunJobs();
+        Assert.NotNull(View(media).GetVisualDescendants().OfType<Avalonia.Svg.Skia.Svg>().Single(v => v.IsEffectivelyVisible).Picture);
+
+        var raised = new List<string?>();
+        vm.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        vm.SectionFontUp.Execute().Subscribe();
+        window.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
+        Assert.Contains(nameof(vm.SelectionFontSize), raised);
+        Assert.Contains(nameof(vm.SelectionIsCode), raised);
         window.Close();
     }
 

@@ -160,7 +160,7 @@ public class Section : ReactiveObject
 
     public Thickness ImagePadding => new(ImagePaddingValue);
 
-    /// <summary>True while the section is being dragged.</summary>
+    /// <summary>The selection mark that SectionSelectionService sets; the canvas tints marked sections.</summary>
     public bool IsActive { get => _isActive; set => this.RaiseAndSetIfChanged(ref _isActive, value); }
 
     /// <summary>The text box shows while no picture, SVG or code takes the cell.</summary>

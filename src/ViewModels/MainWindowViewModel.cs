@@ -465,12 +465,14 @@ public class MainWindowViewModel : ViewModelBase
         {
             foreach (var s in Targets)
                 if (s.FontSize < 126) s.FontSize = Math.Min(126, s.FontSize + 2);
+            this.RaisePropertyChanged(nameof(SelectionFontSize));
         });
         SectionFontDown             = ReactiveCommand.Create(() =>
         {
             // Floor of 2: a section at 3 becomes 2, and one at 2 is skipped.
             foreach (var s in Targets)
                 if (s.FontSize > 2) s.FontSize = Math.Max(2, s.FontSize - 2);
+            this.RaisePropertyChanged(nameof(SelectionFontSize));
         });
         RotateElement               = ReactiveCommand.Create(() =>
         {

@@ -1362,7 +1362,10 @@ public partial class MainWindow : Window
             }
             // The key stays unhandled when no selected section had an image.
             if (handled)
+            {
                 e.Handled = true;
+                mainViewModel.RaisePropertyChanged(nameof(MainWindowViewModel.SelectionIsCode));
+            }
         }
     }
 
@@ -1525,9 +1528,9 @@ public partial class MainWindow : Window
         };
         scope.Register("SectionBorder", sectionBorder);
         sectionBorder.Bind(Border.BackgroundProperty, new DynamicResourceExtension("SectionBackground"));
-        // The view width tracks the model's Width, so changing Width on the model resizes the
+        // The view width tracks the model's VisualWidth, so changing it on the model resizes the
         // section. MinWidth 1 stops it from collapsing to zero.
-        sectionBorder.Bind(Layoutable.WidthProperty, new Binding("Width"));
+        sectionBorder.Bind(Layoutable.WidthProperty, new Binding("VisualWidth"));
         // Makes the border a drop target. Its DragOver and Drop handlers both accept only
         // format-paint data whose size the view model approves.
         DragDrop.SetAllowDrop(sectionBorder, true);
@@ -1541,10 +1544,10 @@ public partial class MainWindow : Window
         root.Children.Add(rotationHost);
         var rotation = new RotateTransform();
         // The binding uses rotationHost as its source with a DataContext path, so the angle
-        // follows the Rotation of the host's inherited data context. As a layout transform, the
+        // follows the RotateAngle of the host's inherited data context. As a layout transform, the
         // rotation changes the measured bounds; a 90-degree turn swaps the content's width and
         // height during layout.
-        rotation.Bind(RotateTransform.AngleProperty, new Binding("DataContext.Rotation") { Source = rotationHost });
+        rotation.Bind(RotateTransform.AngleProperty, new Binding("DataContext.RotateAngle") { Source = rotationHost });
         rotationHost.LayoutTransform = rotation;
 
         var content = new Panel();
@@ -1556,14 +1559,14 @@ public partial class MainWindow : Window
 
         var imageBorder = new Border();
         content.Children.Add(imageBorder);
-        imageBorder.Bind(Decorator.PaddingProperty, new Binding("Padding"));
+        imageBorder.Bind(Decorator.PaddingProperty, new Binding("ImagePadding"));
         var image = new Image { Stretch = Stretch.Uniform };
         imageBorder.Child = image;
-        // The picture is hidden whenever Image is null, so an empty section shows no image area.
-        image.Bind(Visual.IsVisibleProperty, new Binding("Image") { Converter = ObjectConverters.IsNotNull });
-        image.Bind(Image.SourceProperty, new Binding("Image"));
-        image.Bind(Layoutable.HorizontalAlignmentProperty, new Binding("TextAlignment") { Converter = alignmentConverter });
-        image.Bind(Layoutable.VerticalAlignmentProperty, new Binding("VerticalAlignment"));
+        // The picture is hidden whenever ImageBitmap is null, so an empty section shows no image area.
+        image.Bind(Visual.IsVisibleProperty, new Binding("ImageBitmap") { Converter = ObjectConverters.IsNotNull });
+        image.Bind(Image.SourceProperty, new Binding("ImageBitmap"));
+        image.Bind(Layoutable.HorizontalAlignmentProperty, new Binding("HorizontalTextAlignment") { Converter = alignmentConverter });
+        image.Bind(Layoutable.VerticalAlignmentProperty, new Binding("VerticalAlign"));
 
         var textBox = new TextBox
         {
@@ -1581,8 +1584,8 @@ public partial class MainWindow : Window
         textBox.Bind(TemplatedControl.FontSizeProperty, new Binding("FontSize"));
         textBox.Bind(TemplatedControl.FontWeightProperty, new Binding("IsBold") { Converter = this.FindResource("BoolToFontWeightConverter") as IValueConverter });
         textBox.Bind(TemplatedControl.FontStyleProperty, new Binding("IsItalic") { Converter = this.FindResource("BoolToFontStyleConverter") as IValueConverter });
-        textBox.Bind(TextBox.TextAlignmentProperty, new Binding("TextAlignment"));
-        textBox.Bind(TextBox.VerticalContentAlignmentProperty, new Binding("VerticalAlignment"));
+        textBox.Bind(TextBox.TextAlignmentProperty, new Binding("HorizontalTextAlignment"));
+        textBox.Bind(TextBox.VerticalContentAlignmentProperty, new Binding("VerticalAlign"));
         // Both scrollbars are hidden, so text that overflows is cut off by ClipToBounds instead of
         // scrolling.
         ScrollViewer.SetVerticalScrollBarVisibility(textBox, ScrollBarVisibility.Hidden);
@@ -1592,12 +1595,12 @@ public partial class MainWindow : Window
 
         var svgBorder = new Border();
         content.Children.Add(svgBorder);
-        svgBorder.Bind(Decorator.PaddingProperty, new Binding("Padding"));
+        svgBorder.Bind(Decorator.PaddingProperty, new Binding("ImagePadding"));
         var svgBox = new Viewbox { Stretch = Stretch.Uniform };
         svgBorder.Child = svgBox;
-        svgBox.Bind(Layoutable.HorizontalAlignmentProperty, new Binding("TextAlignment") { Converter = alignmentConverter });
-        svgBox.Bind(Layoutable.VerticalAlignmentProperty, new Binding("VerticalAlignment"));
-        svgBox.Bind(Visual.IsVisibleProperty, new Binding("ShowSvg"));
+        svgBox.Bind(Layoutable.HorizontalAlignmentProperty, new Binding("HorizontalTextAlignment") { Converter = alignmentConverter });
+        svgBox.Bind(Layoutable.VerticalAlignmentProperty, new Binding("VerticalAlign"));
+        svgBox.Bind(Visual.IsVisibleProperty, new Binding("IsSvg"));
         // The window's markup asset URI is passed as the graphic's base URI. The fixed 512 by 512
         // size is scaled uniformly by the Viewbox to fit the padded area.
         var svg = new Avalonia.Svg.Skia.Svg(new Uri("avares://MultiTables/Views/MainWindow.axaml"))
@@ -1606,7 +1609,7 @@ public partial class MainWindow : Window
             Height = 512
         };
         svgBox.Child = svg;
-        svg.Bind(Avalonia.Svg.Skia.Svg.SourceProperty, new Binding("SvgSource"));
+        svg.Bind(Avalonia.Svg.Skia.Svg.SourceProperty, new Binding("SvgContent"));
 
         // The overlay is not hit-testable, so clicks and text input pass through to the content
         // beneath it.
@@ -1619,7 +1622,7 @@ public partial class MainWindow : Window
             IsHitTestVisible = false
         };
         root.Children.Add(selectionBorder);
-        selectionBorder.Bind(Visual.IsVisibleProperty, new Binding("IsSelected"));
+        selectionBorder.Bind(Visual.IsVisibleProperty, new Binding("IsActive"));
 
         // The grip sits at the top-left corner with ZIndex 10, above the content and the overlay.
         // Its absolute (0,0) transform origin makes scaling grow from that corner, so the grip
