@@ -1,5 +1,8 @@
 // Stand-in for Projektanker.Icons.Avalonia's Icon control (package not served here):
-// shows the icon's name, without its style prefix, as plain text.
+// shows the initials of the icon's name (at most two, "al" for fa-align-left) as plain text, about
+// as wide as a real icon glyph.
+using System;
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Metadata;
@@ -14,7 +17,8 @@ public class Icon : TextBlock
         AvaloniaProperty.Register<Icon, string>(nameof(Value), string.Empty);
 
     static Icon() => ValueProperty.Changed.AddClassHandler<Icon>((icon, _) =>
-        icon.Text = icon.Value.Split(' ')[^1].Replace("fa-", ""));
+        icon.Text = string.Concat(icon.Value.Split(' ')[^1].Replace("fa-", "")
+            .Split('-', StringSplitOptions.RemoveEmptyEntries).Take(2).Select(word => word[0])));
 
     public string Value
     {
