@@ -326,16 +326,12 @@ public class JobTests
     [AvaloniaFact]
     public async Task Help_and_user_guide_hand_xdg_open_web_addresses()
     {
-        var opened = Path.Combine(Root, "opened.txt");
-        var xdgOpen = Path.Combine(Root, "bin", "xdg-open");
-        File.WriteAllText(xdgOpen, $"#!/bin/sh\necho \"$1\" >> '{opened}'\n");
-        File.SetUnixFileMode(xdgOpen, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var menu = new MainMenu();
         foreach (var header in new[] { MultiTables.i18n.Strings.MenuHelp, MultiTables.i18n.Strings.MenuUserGuide })
             menu.GetLogicalDescendants().OfType<MenuItem>().Single(m => Equals(m.Header, header)).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
 
-        await Until(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2);
-        Assert.All(File.ReadAllLines(opened), address => Assert.Equal(Uri.UriSchemeHttps, new Uri(address).Scheme));
+        await Until(() => File.Exists(Opened) && File.ReadAllLines(Opened).Length == 2);
+        Assert.All(File.ReadAllLines(Opened), address => Assert.Equal(Uri.UriSchemeHttps, new Uri(address).Scheme));
     }
 
     internal static string SaveSvg(string name)
