@@ -35,10 +35,11 @@ public class JobTests
     public void Stacks_sections_and_elements_are_added_edited_reordered_and_deleted()
     {
         var vm = NewMain(out var services);
+        vm.BorderThick = 3;
         vm.AddNewElement.Execute(null!).Subscribe();
         vm.AddNewElement.Execute(null!).Subscribe();
         var first = vm.ListStackElements[0];
-        Assert.Equal("1", FirstSection(first).Text);
+        Assert.Equal(("1", 3), (FirstSection(first).Text, first.BorderThick));
 
         first.AddRowCommand.Execute().Subscribe();
         first.ElementsList[0].SectionsCount = 3;

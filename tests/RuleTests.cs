@@ -78,6 +78,13 @@ public class RuleTests
     [AvaloniaFact]
     public async Task Update_reports_a_missing_release_and_a_failed_download()
     {
+        // With no published release the newest tag's archive is offered.
+        Updates!.Released = false;
+        var tag = await new GitHubApiService(new HttpClient(), "owner", "repo").GetLatestReleaseInfoAsync();
+        Updates.Released = true;
+        Assert.Equal("99.0.0", tag?.TagName);
+        Assert.True(await new FileDownloaderService().DownloadFileAsync(tag!.Value.DownloadUrl, Path.Combine(Root, "tag.zip")));
+
         var update = new UpdateViewModel(new GitHubApiService(new HttpClient(), "owner", "repo/moved"), new FileDownloaderService());
         await update.CheckForUpdateAsync();
         Assert.False(update.IsUpdateAvailable);
@@ -118,6 +125,29 @@ public class RuleTests
         File.WriteAllText(vm.PathProject, "null");
         await other.LoadFromFile(vm.PathProject);
         Assert.Equal(2, other.ListStackElements.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task Stack_service_renders_the_stacks_of_an_assigned_list_and_a_stack_that_lost_an_element()
+    {
+        var service = (StackElementsService)App.CreateServices().GetRequiredService<IStackElementsService>();
+        service.AddNewElement();
+        var old = service.ListStackElements[0];
+        var kept = new StackElements();
+        kept.AddRowCommand.Execute().Subscribe();
+        service.ListStackElements = new System.Collections.ObjectModel.ObservableCollection<StackElements> { kept };
+        service.AddNewElement();
+        var stack = service.ListStackElements[1];
+        await Until(() => kept.CachedImage != null && stack.CachedImage != null);
+        var changed = false;
+        service.StateChanged += () => changed = true;
+        old.BorderThick = 2;
+        Assert.False(changed);
+
+        stack.AddRowCommand.Execute().Subscribe();
+        await Until(() => !stack.IsDirty);
+        service.RemoveElement(stack.ElementsList[1]);
+        await Until(() => !stack.IsDirty);
     }
 
     [AvaloniaFact]

@@ -24,14 +24,16 @@ public static class EpsConverter
         // Простейший разбор: ищем команды rectfill (rf) с параметрами
         // Формат: X Y W H rf
         // Шаблон: четыре числа, затем rf
-        var rfPattern = new Regex(@"([\d.]+)\s+([\d.]+)\s+([\d.]+)\s+([\d.]+)\s+rf",
+        var rfPattern = new Regex(@"(-?[\d.]+)\s+(-?[\d.]+)\s+(-?[\d.]+)\s+(-?[\d.]+)\s+rf",
             RegexOptions.Compiled);
 
         var rects = new System.Collections.Generic.List<(float x, float y, float w, float h)>();
 
         foreach (Match m in rfPattern.Matches(epsText))
         {
-            rects.Add((P(m, 1), P(m, 2), P(m, 3), P(m, 4)));
+            float x = P(m, 1), y = P(m, 2), w = P(m, 3), h = P(m, 4);
+            // A negative size runs back from the corner, as rectfill fills it.
+            rects.Add((Math.Min(x, x + w), Math.Min(y, y + h), Math.Abs(w), Math.Abs(h)));
         }
 
         if (rects.Count == 0)

@@ -3,8 +3,8 @@
  * constructor keeps the caller's HttpClient and gives it a User-Agent header when it has none,
  * because every later request goes through that client. GetLatestReleaseInfoAsync first queries
  * the latest-release endpoint and passes a successful body to ParseReleaseResponse. When that
- * request fails, it lists the tag refs, takes the final array entry and requests that tag object
- * for a zipball link. A non-success status on the tags path, a missing field or any exception all
+ * request fails, it lists the tag refs, takes the final array entry and pairs its name with that
+ * tag's zipball link. A non-success status on the tags path, a missing field or any exception all
  * end in null, never in an error for the caller.
  */
 using System;
@@ -92,18 +92,9 @@ namespace MultiTables.Services
                         var tagName = refEl.GetString()?.Replace("refs/tags/", "");
                         if (!string.IsNullOrEmpty(tagName))
                         {
-                            // If this request fails or the returned object has no zipball_url,
-                            // control reaches the final null.
-                            var tagUrl = $"{GitHubApiBaseUrl}{_owner}/{_repo}/git/tags/{tagName}";
-                            var tagResponse = await _httpClient.GetAsync(tagUrl);
-                            if (tagResponse.IsSuccessStatusCode)
-                            {
-                                using var tagDoc = JsonDocument.Parse(await tagResponse.Content.ReadAsStringAsync());
-                                if (tagDoc.RootElement.TryGetProperty("zipball_url", out var zipball))
-                                {
-                                    return (tagName, zipball.GetString());
-                                }
-                            }
+                            // The zipball endpoint takes the tag name as its ref, so the tag's
+                            // archive link is built from it.
+                            return (tagName, $"{GitHubApiBaseUrl}{_owner}/{_repo}/zipball/{tagName}");
                         }
                     }
                 }

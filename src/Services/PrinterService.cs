@@ -172,6 +172,7 @@ public class PrinterService
             }
 
             result = rotated;
+            newBitmap.Dispose();
         }
 
 
@@ -226,7 +227,7 @@ public class PrinterService
     {
         var dotsPerMm = GetPrinterDotsPerMm(printerName);
 
-        var prepared = PrepareImage4Printing(bitmap, dotsPerMm, size);
+        using var prepared = PrepareImage4Printing(bitmap, dotsPerMm, size);
 
         Go2Print(printerName, prepared);
     }
@@ -240,7 +241,7 @@ public class PrinterService
     {
         var dotsPerMm = GetPrinterDotsPerMm(printerName);
 
-        var mainfileKey = PrepareImage4Printing(bitmaps[0], dotsPerMm);
+        using var mainfileKey = PrepareImage4Printing(bitmaps[0], dotsPerMm);
         ConfigurePrinter(printerName);
 
         try
@@ -249,7 +250,7 @@ public class PrinterService
 
             for (var i = 1; i < bitmaps.Count; i++)
             {
-                var key = PrepareImage4Printing(bitmaps[i], dotsPerMm);
+                using var key = PrepareImage4Printing(bitmaps[i], dotsPerMm);
                 SendLabel(key);
             }
         }

@@ -48,7 +48,13 @@ public class StackElementsService : ReactiveObject, IStackElementsService
         get => _listStackElements;
         set
         {
+            // The stacks of the old collection are detached and those of the new one attached
+            // and rendered, as OnCollectionChanged does for stacks that leave and enter.
+            _listStackElements.CollectionChanged -= OnCollectionChanged;
+            foreach (var stack in _listStackElements) UnsubscribeFromElement(stack);
             this.RaiseAndSetIfChanged(ref _listStackElements, value);
+            _listStackElements.CollectionChanged += OnCollectionChanged;
+            foreach (var stack in _listStackElements) { SubscribeToElement(stack); ScheduleRender(stack); }
             // Renumbers the stacks on every change to the assigned collection, and once right
             // away.
             _listStackElements.CollectionChanged += (s, e) => UpdateIndexes();
@@ -363,7 +369,7 @@ public class StackElementsService : ReactiveObject, IStackElementsService
     }
     /// <summary>
     /// Builds a stack holding one element whose single section reads "1", copying the current
-    /// shared height, width, orientation, border and radius. Adding it to the list subscribes it,
+    /// shared height, width, orientation, border, radius and thickness. Adding it to the list subscribes it,
     /// schedules its render and raises StateChanged through OnCollectionChanged.
     /// </summary>
     public void AddNewElement()
@@ -378,7 +384,8 @@ public class StackElementsService : ReactiveObject, IStackElementsService
             Height = this.Height,
             Width = this.CombinedWidth,
             IsShowBorder = this.IsShowBorder,
-            BorderRadius = this.BorderRadius
+            BorderRadius = this.BorderRadius,
+            BorderThick = this.BorderThick
         };
         stack1.ElementsList.Add(element1);
         stack1.CollectionChanged += RemoveList;
@@ -425,8 +432,7 @@ public class StackElementsService : ReactiveObject, IStackElementsService
             {
                 // The stack is detached while its element is removed, which also cancels its
                 // pending render, so events raised by the removal don't reach this service. A
-                // stack that still has elements is then reattached without a render being
-                // scheduled here.
+                // stack that still has elements is then reattached and rendered again.
                 UnsubscribeFromElement(stack);
                 stack.ElementsList.Remove(element);
                 // A stack whose last element was removed is dropped from the list.
@@ -437,6 +443,7 @@ public class StackElementsService : ReactiveObject, IStackElementsService
                 else
                 {
                     SubscribeToElement(stack);
+                    ScheduleRender(stack);
                 }
             }
         }

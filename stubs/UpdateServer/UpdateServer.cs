@@ -2,7 +2,9 @@
  * Stand-in for the release server that GitHubApiService asks (no external host is called in runs
  * or tests). A local HttpListener answers GET {owner}/{repo}/releases/latest with a release whose
  * tag is the version it was given and whose asset link points back at this server; the asset path
- * returns bytes computed from the owner, repository and tag. Any other path gets 404.
+ * returns bytes computed from the owner, repository and tag. With Released off it has only the tag:
+ * releases/latest gets 404, git/refs/tags lists the tag and zipball/{tag} returns the same bytes.
+ * Any other path gets 404.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -18,6 +20,9 @@ public sealed class UpdateServer : IDisposable
 
     /// <summary>The value for the MULTITABLES_GITHUB_API setting.</summary>
     public string BaseUrl { get; }
+
+    /// <summary>Whether the tag is published as a release.</summary>
+    public bool Released { get; set; } = true;
 
     public UpdateServer(string version)
     {
@@ -42,7 +47,7 @@ public sealed class UpdateServer : IDisposable
 
             var parts = context.Request.Url!.AbsolutePath.Trim('/').Split('/');
             byte[]? body = null;
-            if (parts.Length == 5 && parts[3] == "releases" && parts[4] == "latest")
+            if (parts.Length == 5 && parts[3] == "releases" && parts[4] == "latest" && Released)
             {
                 body = JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object>
                 {
@@ -53,7 +58,11 @@ public sealed class UpdateServer : IDisposable
                     } }
                 });
             }
-            else if (parts.Length == 5 && parts[3] == "download")
+            else if (parts.Length == 6 && string.Join('/', parts[3..]) == "git/refs/tags")
+            {
+                body = JsonSerializer.SerializeToUtf8Bytes(new[] { new Dictionary<string, string> { ["ref"] = $"refs/tags/{_version}" } });
+            }
+            else if (parts.Length == 5 && parts[3] is "download" or "zipball")
             {
                 body = Encoding.UTF8.GetBytes($"{parts[1]}/{parts[2]} {parts[4]}");
             }
