@@ -103,6 +103,8 @@ public class JobTests
         Assert.True(image.IsVisible);
         Assert.Same(media.ImageBitmap, image.Source);
         Assert.Equal(media.VisualWidth, View(media).Bounds.Width, 1);
+        var handle = window.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Classes.Contains("stack-drag-handle"));
+        Assert.Equal(30, ((Grid)handle.Parent!).RowDefinitions[0].ActualHeight, 1);
 
         var besideImage = View(media).TranslatePoint(new Point(6, 45), window)!.Value;
         window.MouseDown(besideImage, MouseButton.Left);
@@ -169,6 +171,25 @@ public class JobTests
         Assert.Equal(2, vm.ListStackElements.Count);
         await Until(() => FirstSection(vm.ListStackElements[1]).RenderedText == "Klemme K2");
         Assert.Equal("Klemme K1", FirstSection(vm.ListStackElements[0]).RenderedText);
+        await await excel.GenerateAll.Execute();
+        Assert.Equal(2, vm.ListStackElements.Count);
+
+        // The sheet selector follows a second workbook and shows its first sheet.
+        workbook.CreateSheet("Spare");
+        picker.FileExcel = workbook;
+        var window = new ExcelCellPickerWindow { DataContext = picker };
+        window.Show();
+        var sheets = window.GetVisualDescendants().OfType<ComboBox>().Single();
+        sheets.SelectedIndex = 1;
+        Assert.Equal("Spare", picker.SheetName);
+        var next = new XSSFWorkbook();
+        next.CreateSheet("Next");
+        next.CreateSheet("Other");
+        next.CreateSheet("Last");
+        picker.FileExcel = next;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal((3, "Next", "Next"), (sheets.ItemCount, sheets.SelectionBoxItem, picker.SheetName));
+        window.Close();
     }
 
     [AvaloniaFact]
@@ -242,6 +263,12 @@ public class JobTests
         Assert.Contains("^H12", File.ReadAllText(page));
         var reopened = new PrinterSettingsViewModel(vm.PreviewViewModel, services.GetRequiredService<PrinterService>());
         Assert.Equal((12, 3, 2), (reopened.Darkness, reopened.Speed, reopened.Copies));
+
+        // Continuous paper with nothing rendered prints nothing.
+        services.GetRequiredService<IStackElementsService>().Clear();
+        settings.PaperMode = 1;
+        settings.ApplySettings.Execute().Subscribe();
+        Assert.Single(Directory.GetFiles(PrinterDir));
     }
 
     [AvaloniaFact]

@@ -63,7 +63,7 @@ public class RuleTests
     public void Excel_address_reads_down_its_column_until_an_empty_cell_and_rejects_bad_addresses()
     {
         var workbook = new XSSFWorkbook();
-        workbook.CreateSheet("First");
+        workbook.CreateSheet("First sheet").CreateRow(0).CreateCell(0).SetCellValue("F1");
         var sheet = workbook.CreateSheet("Terminals");
         foreach (var (row, value) in new[] { (1, "X1"), (2, "X2"), (4, "X4") })
             sheet.CreateRow(row).CreateCell(27).SetCellValue(value);
@@ -71,6 +71,7 @@ public class RuleTests
         picker.FileExcel = workbook;
 
         Assert.Equal(new[] { "X1", "X2" }, picker.ReadValues("=terminals!ab2"));
+        Assert.Equal(new[] { "F1" }, picker.ReadValues("='First sheet'!A1"));
         foreach (var bad in new[] { " ", "AB2", "Terminals!AB", "Terminals!2", "Terminals!AB2x", "Missing!AB2" })
             Assert.Empty(picker.ReadValues(bad));
     }

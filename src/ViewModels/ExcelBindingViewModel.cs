@@ -6,7 +6,9 @@
  * into that link. Generate takes the longest value list and appends clones of the first table
  * until there is one table per value, all inside a BeginBatch/EndBatch pair on the stack service.
  */
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using MultiTables.i18n;
@@ -74,10 +76,10 @@ public class ExcelBindingViewModel : ViewModelBase
 
             _stackService.BeginBatch();
 
-            // Range(0, maxValues - 1) creates one fewer clone than there are values, because the
-            // template itself stays as the first table: 5 values add 4 clones, and 1 value adds
-            // none.
-            var newStacks = Enumerable.Range(0, maxValues - 1)
+            // Only the tables still missing are cloned, because the template and the tables already
+            // there take the first values: 5 values and 1 table add 4 clones, and 5 values and 5
+            // tables add none.
+            var newStacks = Enumerable.Range(0, Math.Max(0, maxValues - _stackService.ListStackElements.Count))
                 .Select(_ =>
                 {
                     var s = CloneStackElement(template);
@@ -117,8 +119,8 @@ public class ExcelBindingViewModel : ViewModelBase
 
     private async Task SelectExcel()
     {
-        // The storage provider is taken from the top level of a new MainWindow instance.
-        var topLevel = TopLevel.GetTopLevel(new MainWindow());
+        // The storage provider is taken from the program's main window, which owns the dialog.
+        var topLevel = TopLevel.GetTopLevel((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
         var files = await topLevel.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = Strings.ExcelOpenFile,
@@ -140,10 +142,11 @@ public class ExcelBindingViewModel : ViewModelBase
 
         FilenameExcel = files[0].Name;
         // The workbook is parsed from the file's local path through its own read-only FileStream,
-        // which is closed as soon as the XSSFWorkbook is built.
+        // which is closed as soon as the workbook is built; WorkbookFactory reads both the binary
+        // .xls and the OOXML formats.
         using (FileStream sourceStream = new FileStream(files[0].Path.LocalPath, FileMode.Open, FileAccess.Read))
         {
-            _fileExcel = new XSSFWorkbook(sourceStream, false);
+            _fileExcel = WorkbookFactory.Create(sourceStream, false);
         }
         // On the first load with no links, one empty link is added. Otherwise the picker is given
         // the new workbook and every link's column is re-read from its stored address.

@@ -40,7 +40,9 @@ public class ExcelCellPickerWindowViewModel : ViewModelBase
             if (_selectedSheetIndex != value)
             {
                 _selectedSheetIndex = value;
-                LoadSheet(value);
+                this.RaisePropertyChanged();
+                // The selector sends -1 while a new sheet list replaces the old one; no sheet has it.
+                if (value >= 0) LoadSheet(value);
             }
         }
     }
@@ -51,14 +53,15 @@ public class ExcelCellPickerWindowViewModel : ViewModelBase
         set
         {
             this.RaiseAndSetIfChanged(ref _fileExcel, value);
-            // The existing list is cleared and refilled in place, so no change notification for
-            // SheetsList is raised here.
-            SheetsList.Clear();
+            // A new list is filled and then assigned, so the sheet selector shows this workbook's
+            // sheets.
+            var sheets = new List<string>();
             SheetName = string.Empty;
             for (int i = 0; i < value.NumberOfSheets; i++)
             {
-                SheetsList.Add(value.GetSheetAt(i).SheetName);
+                sheets.Add(value.GetSheetAt(i).SheetName);
             }
+            SheetsList = sheets;
             // When the index is already 0 the setter does not load anything, so the explicit
             // LoadSheet(0) makes sure the first sheet is shown.
             SelectedSheetIndex = 0;
@@ -149,6 +152,10 @@ public class ExcelCellPickerWindowViewModel : ViewModelBase
             return new List<string>(); // Kein Sheet angegeben
 
         string sheetPart = cleanAddress.Substring(0, exclamationIndex);
+        // A quoted name, as in "'My sheet'!A2", loses its quotes, and a doubled quote inside it
+        // stands for one.
+        if (sheetPart.Length > 1 && sheetPart[0] == '\'' && sheetPart[^1] == '\'')
+            sheetPart = sheetPart[1..^1].Replace("''", "'");
         string cellRef = cleanAddress.Substring(exclamationIndex + 1); // z.B. "A2"
 
         // Schritt 3: Zelle parsen (z.B. A2 => Zeile 2, Spalte A)

@@ -426,7 +426,7 @@ public class MainWindowViewModel : ViewModelBase
         _themeService.ThemeChanged += () => this.RaisePropertyChanged(nameof(FaStringToggleTheme));
         // Each link's PropertyChanged is hooked so that changes to ListOfValues schedule a render.
         // A Reset event carries no OldItems, so on Reset the handler walks the items still in the
-        // collection instead.
+        // collection instead; LoadFromFile unhooks the links before it clears them.
         _leftMenuViewModel.Excel.StackLinks.CollectionChanged += (s, e) =>
         {
             if (e.Action == NotifyCollectionChangedAction.Reset)
@@ -773,6 +773,10 @@ public class MainWindowViewModel : ViewModelBase
         if (Interlocked.Exchange(ref _textRenderRunning, 1) != 0)
         {
             _textRenderPending = 1;
+            // If the run ended after the flag was read, its finally block may have missed this
+            // request, so it is taken up here.
+            if (Volatile.Read(ref _textRenderRunning) == 0 && Interlocked.Exchange(ref _textRenderPending, 0) != 0)
+                ScheduleTextRender(delayMs);
             return;
         }
 
@@ -842,7 +846,7 @@ public class MainWindowViewModel : ViewModelBase
     /// </summary>
     public async void LoadImage()
     {
-        var topLevel = TopLevel.GetTopLevel(new MainWindow());
+        var topLevel = TopLevel.GetTopLevel((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
         if (topLevel == null) return;
 
         var files = await topLevel.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
@@ -1011,7 +1015,7 @@ public class MainWindowViewModel : ViewModelBase
     private async Task NewProjectAsync()
     {
         // The save prompt appears only when stacks exist. An empty project is reset without
-        // asking, and Cancel returns before anything is cleared.
+        // asking, and Cancel, or Yes with a cancelled Save As, returns before anything is cleared.
         if (ListStackElements.Count > 0)
         {
             var window = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
@@ -1029,6 +1033,8 @@ public class MainWindowViewModel : ViewModelBase
                     else
                     {
                         await SaveAsToFile();
+                        // A cancelled Save As picker leaves no path, and the project is kept.
+                        if (string.IsNullOrEmpty(PathProject)) return;
                     }
                     break;
                 case SaveConfirmationResult.Cancel:
@@ -1053,6 +1059,7 @@ public class MainWindowViewModel : ViewModelBase
     public async Task LoadFromFile(string? filePath = null)
     {
         string json;
+        (string Path, string Name)? picked = null;
 
         // A given path that exists is read directly. A null, blank or missing path falls through
         // to the file picker.
@@ -1066,7 +1073,7 @@ public class MainWindowViewModel : ViewModelBase
         else
         {
             // Обычная загрузка через диалог
-            var topLevel = TopLevel.GetTopLevel(new MainWindow());
+            var topLevel = TopLevel.GetTopLevel((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
             if (topLevel == null) return;
 
             var files = await topLevel.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
@@ -1089,8 +1096,7 @@ public class MainWindowViewModel : ViewModelBase
             var file = files.Count > 0 ? files[0] : null;
             if (file == null) return;
 
-            PathProject = file.Path.LocalPath;
-            NameProject = file.Name;
+            picked = (file.Path.LocalPath, file.Name);
             await using var stream = await file.OpenReadAsync();
             using var sr = new System.IO.StreamReader(stream);
             json = await sr.ReadToEndAsync();
@@ -1112,6 +1118,8 @@ public class MainWindowViewModel : ViewModelBase
         });
 
         if (dto is null || stacks is null) return;
+        // A picked file becomes the project's path and title only once it has been read.
+        if (picked != null) (PathProject, NameProject) = picked.Value;
 
         // Current state is cleared only after a successful parse. Settings are then applied
         // through the wrappers so bindings update. IsVertical is set after the stacks are added,
@@ -1133,8 +1141,12 @@ public class MainWindowViewModel : ViewModelBase
         BorderRadius = dto.BorderRadius;
         BorderThick = dto.BorderThick;
 
-        // Links are rebuilt with only ElementId and ExcelAddress. Each Add hooks the link's
-        // PropertyChanged through the constructor's collection handler and schedules a render.
+        // Links are rebuilt with only ElementId and ExcelAddress. The old links are unhooked first,
+        // because Clear's Reset event leaves the handler an empty collection. Each Add hooks the
+        // link's PropertyChanged through the constructor's collection handler and schedules a
+        // render.
+        foreach (var link in _leftMenuViewModel.Excel.StackLinks)
+            link.PropertyChanged -= OnLinkPropertyChanged;
         _leftMenuViewModel.Excel.StackLinks.Clear();
         foreach (var slDto in dto.StackLinks)
         {
@@ -1154,7 +1166,7 @@ public class MainWindowViewModel : ViewModelBase
 
     public async Task SaveAsToFile()
     {
-        var topLevel = TopLevel.GetTopLevel(new MainWindow());
+        var topLevel = TopLevel.GetTopLevel((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
         if (topLevel == null) return;
 
         var file = await topLevel.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions

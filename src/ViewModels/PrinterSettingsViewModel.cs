@@ -57,6 +57,8 @@ public class PrinterSettingsViewModel : ViewModelBase
         Speed = _printerService.Settings.Speed;
         Copies = _printerService.Settings.Copies;
         Gap = _printerService.Settings.Gap;
+        HeightOffset = _printerService.Settings.HeightOffset;
+        WidthOffset = _printerService.Settings.WidthOffset;
         AvablePrinters  = _printerService.AvablePrinters;
         SelectedPrinter = _printerService.AvablePrinters.FirstOrDefault();
         
@@ -74,7 +76,8 @@ public class PrinterSettingsViewModel : ViewModelBase
             
             if (PaperMode == 1 && !IsGapBetweenElements)
             {
-                if(SelectedPrinter != null)
+                // StitchImages needs at least one rendered image, as PrintMultiple does below.
+                if(SelectedPrinter != null && previewViewModel.ListStackElements.Any(el => el.CachedImage is not null))
                     _printerService.Print(PrinterSettingsViewModel.StitchImages(previewViewModel.ListStackElements, previewViewModel.IsVertical,2), SelectedPrinter);   
             }
             else

@@ -92,6 +92,11 @@ public class UpdateViewModel : ViewModelBase
                 _latestVersion = update.Value.TagName;
                 _downloadUrl = update.Value.DownloadUrl;
             }
+            else
+            {
+                // A check that finds no release keeps nothing from an earlier one.
+                (_latestVersion, _downloadUrl) = (null, null);
+            }
 
             if (string.IsNullOrEmpty(_latestVersion))
             {

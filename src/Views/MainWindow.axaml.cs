@@ -542,6 +542,10 @@ public partial class MainWindow : Window
         var dragData = new DataObject();
         dragData.Set("DragSection", true);
         await DragDrop.DoDragDrop(e, dragData, DragDropEffects.Move);
+        // A drag that is cancelled or ends off a section leaves the same state as a drop.
+        section.IsActive = false;
+        _dragSection = null;
+        _dragSourceElement = null;
     }
 
     private void OnSectionDragOver(object? sender, DragEventArgs e)
@@ -1764,8 +1768,8 @@ public partial class MainWindow : Window
         rootGrid.Children.Add(rightIndicator);
 
         // This grid is added after the markers, but their ZIndex still keeps them on top. The
-        // handle takes row 0 and the body takes row 1.
-        var contentGrid = new Grid { RowDefinitions = new RowDefinitions("*,*") };
+        // handle takes row 0 at its own height and the body takes row 1.
+        var contentGrid = new Grid { RowDefinitions = new RowDefinitions("Auto,*") };
         rootGrid.Children.Add(contentGrid);
 
         // LineHeight equal to Height centres the single line vertically. The transparent
