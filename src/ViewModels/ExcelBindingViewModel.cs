@@ -6,9 +6,7 @@
  * into that link. Generate takes the longest value list and appends clones of the first table
  * until there is one table per value, all inside a BeginBatch/EndBatch pair on the stack service.
  */
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using MultiTables.i18n;
@@ -120,7 +118,7 @@ public class ExcelBindingViewModel : ViewModelBase
     private async Task SelectExcel()
     {
         // The storage provider is taken from the program's main window, which owns the dialog.
-        var topLevel = TopLevel.GetTopLevel((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
+        var topLevel = TopLevel.GetTopLevel(DesktopMainWindow);
         var files = await topLevel.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = Strings.ExcelOpenFile,

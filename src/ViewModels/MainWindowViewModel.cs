@@ -846,7 +846,7 @@ public class MainWindowViewModel : ViewModelBase
     /// </summary>
     public async void LoadImage()
     {
-        var topLevel = TopLevel.GetTopLevel((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
+        var topLevel = TopLevel.GetTopLevel(DesktopMainWindow);
         if (topLevel == null) return;
 
         var files = await topLevel.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
@@ -996,7 +996,7 @@ public class MainWindowViewModel : ViewModelBase
 
     private async Task CopyStackElementAsync(StackElements template)
     {
-        var window = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
+        var window = DesktopMainWindow;
         if (window == null) return;
         // A closed dialog yields null, which matches no case, so nothing is cloned. Nearby passes
         // insertToEnd false and End passes insertToEnd true.
@@ -1018,7 +1018,7 @@ public class MainWindowViewModel : ViewModelBase
         // asking, and Cancel, or Yes with a cancelled Save As, returns before anything is cleared.
         if (ListStackElements.Count > 0)
         {
-            var window = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
+            var window = DesktopMainWindow;
             if (window == null) return;
 
             var result = await new SaveConfirmationDialog().ShowDialog<SaveConfirmationResult>(window);
@@ -1073,7 +1073,7 @@ public class MainWindowViewModel : ViewModelBase
         else
         {
             // Обычная загрузка через диалог
-            var topLevel = TopLevel.GetTopLevel((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
+            var topLevel = TopLevel.GetTopLevel(DesktopMainWindow);
             if (topLevel == null) return;
 
             var files = await topLevel.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
@@ -1166,7 +1166,7 @@ public class MainWindowViewModel : ViewModelBase
 
     public async Task SaveAsToFile()
     {
-        var topLevel = TopLevel.GetTopLevel((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
+        var topLevel = TopLevel.GetTopLevel(DesktopMainWindow);
         if (topLevel == null) return;
 
         var file = await topLevel.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
