@@ -249,7 +249,7 @@ public class JobTests
         vm.AddNewElement.Execute(null!).Subscribe();
         await Until(() => vm.ListStackElements[0].CachedImage != null);
         var settings = services.GetRequiredService<PrinterSettingsViewModel>();
-        Assert.Equal(new[] { "GoDEX_G500", "GoDEX_EZ" }, settings.AvablePrinters);
+        Assert.Equal(new[] { "GoDEX_G500", "GoDEX_EZ" }, settings.AvailablePrinters);
         Assert.Equal("GoDEX_G500", settings.SelectedPrinter);
 
         settings.Darkness = 12;

@@ -34,8 +34,8 @@ public static class BitmapConverter
         // Rows are padded to whole bytes: a width of 10 needs 2 bytes, and the last 6 bits of each
         // row stay 0.
         var strideBytes = (int)Math.Ceiling(width / 8.0);
-        var gs1Data = new byte[strideBytes * height];
-        var rawBytePos = 0;
+        var packedData = new byte[strideBytes * height];
+        var packedPos = 0;
 
         for (var y = 0; y < height; y++)
         {
@@ -69,11 +69,11 @@ public static class BitmapConverter
                     packed |= (byte)(isBlack << (7 - bit));
                     x++;
                 }
-                gs1Data[rawBytePos++] = packed;
+                packedData[packedPos++] = packed;
             }
         }
 
         // The returned width is bytes per row, not pixels, so a 10-pixel-wide image returns 2.
-        return (gs1Data, strideBytes, height);
+        return (packedData, strideBytes, height);
     }
 }

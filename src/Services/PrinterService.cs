@@ -33,24 +33,24 @@ public class PrinterService
     /// ConfigurePrinter reads them.
     /// </summary>
     private int _mmW, _mmH;
-    public List<string> AvablePrinters => _avablePrinters;
+    public List<string> AvailablePrinters => _availablePrinters;
 
-    private List<string> _avablePrinters = new();
+    private List<string> _availablePrinters = new();
     public PrinterService()
     {
         RefreshPrinters();
     }
 
     /// <summary>
-    /// Rebuilds the list in place, so code holding the AvablePrinters reference sees the new
+    /// Rebuilds the list in place, so code holding the AvailablePrinters reference sees the new
     /// contents. If the lookup command fails, the list ends up empty.
     /// </summary>
     public void RefreshPrinters()
     {
-        AvablePrinters.Clear();
+        AvailablePrinters.Clear();
         foreach (var printer in GetDriverPrinter("GoDEX"))
             if (printer != null)
-                AvablePrinters.Add(printer);
+                AvailablePrinters.Add(printer);
     }
 
     #region Win32 Interop

@@ -360,11 +360,11 @@ public class StackElementsService : ReactiveObject, IStackElementsService
 
     public void ForceRerenderAll()
     {
-        foreach (var fig in _listStackElements)
+        foreach (var stack in _listStackElements)
         {
             // Stacks with a current image and no pending edits are skipped.
-            if (fig.IsDirty || fig.CachedImage == null)
-                ScheduleRender(fig);
+            if (stack.IsDirty || stack.CachedImage == null)
+                ScheduleRender(stack);
         }
     }
     /// <summary>
@@ -374,11 +374,11 @@ public class StackElementsService : ReactiveObject, IStackElementsService
     /// </summary>
     public void AddNewElement()
     {
-        var element1 = new Element();
-        element1.Sections.Add(new Section(){Text = "1"});
+        var element = new Element();
+        element.Sections.Add(new Section(){Text = "1"});
         // These callbacks let the element and the stack ask this service to remove them.
-        element1.RequestRemoveSelf += RemoveElement;
-        var stack1 = new StackElements()
+        element.RequestRemoveSelf += RemoveElement;
+        var stack = new StackElements()
         {
             IsVertical = this.IsVertical,
             Height = this.Height,
@@ -387,9 +387,9 @@ public class StackElementsService : ReactiveObject, IStackElementsService
             BorderRadius = this.BorderRadius,
             BorderThick = this.BorderThick
         };
-        stack1.ElementsList.Add(element1);
-        stack1.CollectionChanged += RemoveList;
-        ListStackElements.Add(stack1);
+        stack.ElementsList.Add(element);
+        stack.CollectionChanged += RemoveList;
+        ListStackElements.Add(stack);
     }
     public void CloneStackElement(StackElements template)
     {

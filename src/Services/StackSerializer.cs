@@ -43,7 +43,7 @@ namespace MultiTables.Services
         // ──────────────────────────────────────────────
         // СЕРИАЛИЗАЦИЯ
         // ──────────────────────────────────────────────
-        public Task<string> ToJsonAsync(bool isVertical, double height, bool isCombinedWidth, double combinedWidth, bool isShowBorder, int BorderRadius, int BorderThick, IEnumerable<LinkExcel> stackLinks)
+        public Task<string> ToJsonAsync(bool isVertical, double height, bool isCombinedWidth, double combinedWidth, bool isShowBorder, int borderRadius, int borderThick, IEnumerable<LinkExcel> stackLinks)
         {
             // All snapshots are taken before any DTO work, so the conversion below reads only the
             // records and not the live models.
@@ -63,8 +63,8 @@ namespace MultiTables.Services
                 IsCombinedWidth = isCombinedWidth,
                 CombinedWidth = combinedWidth,
                 IsShowBorder = isShowBorder,
-                BorderRadius = BorderRadius,
-                BorderThick = BorderThick,
+                BorderRadius = borderRadius,
+                BorderThick = borderThick,
                 Images = imagePool.ToAssetList(),
                 Strings = stringPool.ToAssetList(),
                 Stacks = stackDtos,

@@ -383,11 +383,11 @@ public class MainWindowViewModel : ViewModelBase
     /// <summary>
     /// Starts as ArrowLeftRight, which matches the icon the IsVertical setter picks for false.
     /// </summary>
-    private string _fAStringVerticalIcon = VerticalIconType.ArrowLeftRight.GetEnumMemberValue();
+    private string _faStringVerticalIcon = VerticalIconType.ArrowLeftRight.GetEnumMemberValue();
     public string FaStringVerticalIcon
     {
-        get => _fAStringVerticalIcon;
-        set => this.RaiseAndSetIfChanged(ref _fAStringVerticalIcon, value);
+        get => _faStringVerticalIcon;
+        set => this.RaiseAndSetIfChanged(ref _faStringVerticalIcon, value);
     }
 
     public MainWindowViewModel(

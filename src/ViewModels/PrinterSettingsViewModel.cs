@@ -23,7 +23,7 @@ public class PrinterSettingsViewModel : ViewModelBase
     public PreviewViewModel PreviewViewModel => _previewViewModel;
 
 
-    private List<string> _avablePrinters = new List<string>();
+    private List<string> _availablePrinters = new List<string>();
     public Dictionary<int, string> Papers { get; } = new()
     {
         { 1, Strings.PaperType_1 },
@@ -31,10 +31,10 @@ public class PrinterSettingsViewModel : ViewModelBase
     };
 
 
-    public List<string> AvablePrinters
+    public List<string> AvailablePrinters
     {
-        get => _avablePrinters;
-        set => this.RaiseAndSetIfChanged(ref _avablePrinters, value);
+        get => _availablePrinters;
+        set => this.RaiseAndSetIfChanged(ref _availablePrinters, value);
     }
 
 
@@ -59,8 +59,8 @@ public class PrinterSettingsViewModel : ViewModelBase
         Gap = _printerService.Settings.Gap;
         HeightOffset = _printerService.Settings.HeightOffset;
         WidthOffset = _printerService.Settings.WidthOffset;
-        AvablePrinters  = _printerService.AvablePrinters;
-        SelectedPrinter = _printerService.AvablePrinters.FirstOrDefault();
+        AvailablePrinters  = _printerService.AvailablePrinters;
+        SelectedPrinter = _printerService.AvailablePrinters.FirstOrDefault();
         
         ApplySettings = ReactiveCommand.Create(() =>
         {
@@ -102,12 +102,12 @@ public class PrinterSettingsViewModel : ViewModelBase
         RefreshPrinters = ReactiveCommand.Create(() =>
         {
             _printerService.RefreshPrinters();
-            AvablePrinters = _printerService.AvablePrinters;
-            if(_printerService.AvablePrinters.Count <= 0)
+            AvailablePrinters = _printerService.AvailablePrinters;
+            if(_printerService.AvailablePrinters.Count <= 0)
             {
-                AvablePrinters = new List<string>();
+                AvailablePrinters = new List<string>();
             }
-            SelectedPrinter = _printerService.AvablePrinters.FirstOrDefault();
+            SelectedPrinter = _printerService.AvailablePrinters.FirstOrDefault();
         });
     }
 

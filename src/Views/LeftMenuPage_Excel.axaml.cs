@@ -41,7 +41,7 @@ public partial class LeftMenuPage_Excel : UserControl
         _isCopying = false;
     }
 
-    private async void TextBlock_ElementId_KeyDown(object? sender, PointerReleasedEventArgs e)
+    private async void TextBlock_ElementId_PointerReleased(object? sender, PointerReleasedEventArgs e)
     {
         // Skips text already showing the confirmation, so that word is not copied.
         if (sender is TextBlock textBlock && textBlock.Text != null && textBlock.Text != Strings.Copied)
@@ -53,7 +53,7 @@ public partial class LeftMenuPage_Excel : UserControl
         }
     }
 
-    private void CurrentExcelLink(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void CurrentExcelLink_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         if ((sender as Button)?.DataContext is not Models.LinkExcel item)
             return;

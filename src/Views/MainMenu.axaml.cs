@@ -42,8 +42,8 @@ namespace MultiTables.Views
     }
     private void OpenHotKeys_Click(object sender, RoutedEventArgs e)
     {
-      var Hot = new HotKeys { DataContext = new HotKeysViewModel() };
-      Hot.ShowDialog(TopLevel.GetTopLevel(this) as Window);
+      var hotKeys = new HotKeys { DataContext = new HotKeysViewModel() };
+      hotKeys.ShowDialog(TopLevel.GetTopLevel(this) as Window);
     }
     public async void OpenAbout_Click(object sender, RoutedEventArgs e)
     {

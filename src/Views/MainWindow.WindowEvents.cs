@@ -57,19 +57,19 @@ public partial class MainWindow : Window
     /// </summary>
     private void VerticalStyle()
     {
-        var DataContext = this.DataContext as MainWindowViewModel;
+        var vm = DataContext as MainWindowViewModel;
         // Both collections are cleared so that only one axis has definitions after the switch.
         MainGrid.RowDefinitions.Clear();
         MainGrid.ColumnDefinitions.Clear();
-        if (DataContext != null && DataContext.IsVertical)
+        if (vm != null && vm.IsVertical)
         {
             MainGrid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
             MainGrid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
             MainGrid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
 
-            Grid.SetColumn(MainGridPreviw, 2);
+            Grid.SetColumn(MainGridPreview, 2);
             // The row is reset to 0 because the stacked layout may have left the preview in row 2.
-            Grid.SetRow(MainGridPreviw, 0);
+            Grid.SetRow(MainGridPreview, 0);
 
             Grid.SetColumn(MainGridSplitter, 1);
             Grid.SetRow(MainGridSplitter, 0);
@@ -87,8 +87,8 @@ public partial class MainWindow : Window
             MainGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
             MainGrid.RowDefinitions.Add(new RowDefinition(GridLength.Star));
 
-            Grid.SetRow(MainGridPreviw, 2);
-            Grid.SetColumn(MainGridPreviw, 0);
+            Grid.SetRow(MainGridPreview, 2);
+            Grid.SetColumn(MainGridPreview, 0);
 
             Grid.SetRow(MainGridSplitter, 1);
             Grid.SetColumn(MainGridSplitter, 0);
