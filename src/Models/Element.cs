@@ -79,43 +79,37 @@ public class Element : ReactiveObject
         get => _sectionsCount;
         set
         {
-            int? sectionsCount = _sectionsCount;
-            int? nullable = value;
-            // Compares both value and HasValue, so assigning the same count, or null over null,
-            // skips UpdateSections.
-            if (sectionsCount.GetValueOrDefault() == nullable.GetValueOrDefault() && sectionsCount.HasValue == nullable.HasValue)
+            // Assigning the same count, or null over null, skips UpdateSections.
+            if (_sectionsCount == value)
                 return;
             this.RaiseAndSetIfChanged(ref _sectionsCount, value);
             this.UpdateSections(_sectionsCount);
         }
     }
 
-    private int? _sectionsCount = new int?(1);
+    private int? _sectionsCount = 1;
 
     public Element()
     {
-        this._sections.CollectionChanged += new NotifyCollectionChangedEventHandler(this.OnSectionsCollectionChanged);
+        _sections.CollectionChanged += OnSectionsCollectionChanged;
     }
 
     private void OnSectionsCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
         e.NewItems?.OfType<Section>()
-            .ToList().ForEach((Section s) => s.PropertyChanged += OnSectionPropertyChanged);
+            .ToList().ForEach(s => s.PropertyChanged += OnSectionPropertyChanged);
         e.OldItems?.OfType<Section>()
-            .ToList().ForEach((Section s) => s.PropertyChanged -= OnSectionPropertyChanged);
+            .ToList().ForEach(s => s.PropertyChanged -= OnSectionPropertyChanged);
         
-        this.RaisePropertyChanged(nameof (StateHash));
+        this.RaisePropertyChanged(nameof(StateHash));
     }
 
     private void OnSectionPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        string? propertyName = e.PropertyName;
         // These names are skipped so that changes to them do not raise StateHash.
-        bool flag = propertyName == "RenderedText" || propertyName == "CanUseBarcode" || propertyName == "CanUseDataMatrix" ||
-                    propertyName == "VisualFontFamily" || propertyName == "IsActive";
-        if (flag)
+        if (e.PropertyName is "RenderedText" or "CanUseBarcode" or "CanUseDataMatrix" or "VisualFontFamily" or "IsActive")
             return;
-        this.RaisePropertyChanged(nameof (StateHash));
+        this.RaisePropertyChanged(nameof(StateHash));
     }
 
     private void UpdateSections(int? targetCount)
@@ -123,14 +117,12 @@ public class Element : ReactiveObject
         // Appends until the count reaches the target. Each new section's text is its 1-based
         // position, and its ratio is the average of the existing ratios, so ratios 1 and 3 give 2.
         // A null target adds nothing.
-        for (;
-            Sections.Count < targetCount;
+        while (Sections.Count < targetCount)
             Sections.Add(new Section()
             {
                 Text = (Sections.Count + 1).ToString(),
                 WidthRatio = Sections.Count > 0 ? Sections.Average(s => s.WidthRatio) : 1.0
-            }))
-            ;
+            });
         // Trims from the end, telling each section it is removed before dropping it.
         while (Sections.Count > targetCount)
         {
@@ -160,45 +152,45 @@ public class Element : ReactiveObject
         Removed?.Invoke();
     }
     
-public void MoveSectionInternal(Section section, int targetIndex)
-{
-    int currentIndex = Sections.IndexOf(section);
-    if (currentIndex < 0 || currentIndex == targetIndex) return;
-    // The target is clamped to a valid index, but the early return above compares the unclamped
-    // target.
-    Sections.Move(currentIndex, Math.Clamp(targetIndex, 0, Sections.Count - 1));
-    SyncCountField();
-}
+    public void MoveSectionInternal(Section section, int targetIndex)
+    {
+        int currentIndex = Sections.IndexOf(section);
+        if (currentIndex < 0 || currentIndex == targetIndex) return;
+        // The target is clamped to a valid index, but the early return above compares the unclamped
+        // target.
+        Sections.Move(currentIndex, Math.Clamp(targetIndex, 0, Sections.Count - 1));
+        SyncCountField();
+    }
 
-/// <summary>
-/// The index is clamped to 0..Count, so -1 inserts first and a too-large index appends. The section
-/// keeps its own WidthRatio.
-/// </summary>
-public void AcceptSectionFrom(Section section, int insertIndex)
-{
-    insertIndex = Math.Clamp(insertIndex, 0, Sections.Count);
-    Sections.Insert(insertIndex, section);
-    SyncCountField();
-    RecalculateSectionWidths(_availableWidth);
-}
+    /// <summary>
+    /// The index is clamped to 0..Count, so -1 inserts first and a too-large index appends. The section
+    /// keeps its own WidthRatio.
+    /// </summary>
+    public void AcceptSectionFrom(Section section, int insertIndex)
+    {
+        insertIndex = Math.Clamp(insertIndex, 0, Sections.Count);
+        Sections.Insert(insertIndex, section);
+        SyncCountField();
+        RecalculateSectionWidths(_availableWidth);
+    }
 
-public void RemoveSectionExternal(Section section)
-{
-    section.NotifyRemoved();
-    Sections.Remove(section);
-    SyncCountField();
-    RecalculateSectionWidths(_availableWidth);
-    if (Sections.Count == 0)
-        RequestRemoveSelf?.Invoke(this);
-}
+    public void RemoveSectionExternal(Section section)
+    {
+        section.NotifyRemoved();
+        Sections.Remove(section);
+        SyncCountField();
+        RecalculateSectionWidths(_availableWidth);
+        if (Sections.Count == 0)
+            RequestRemoveSelf?.Invoke(this);
+    }
 
-/// <summary>
-/// Writes the backing field directly, so the SectionsCount setter's UpdateSections does not run
-/// again, then raises the notification.
-/// </summary>
-private void SyncCountField()
-{
-    _sectionsCount = Sections.Count;
-    this.RaisePropertyChanged(nameof(SectionsCount));
-}
+    /// <summary>
+    /// Writes the backing field directly, so the SectionsCount setter's UpdateSections does not run
+    /// again, then raises the notification.
+    /// </summary>
+    private void SyncCountField()
+    {
+        _sectionsCount = Sections.Count;
+        this.RaisePropertyChanged(nameof(SectionsCount));
+    }
 }

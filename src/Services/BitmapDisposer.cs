@@ -15,10 +15,9 @@ public static class BitmapDisposer
         if (bitmap is null) return;
 
         // Ставим в фоновый приоритет
-        var bmp = bitmap;
         Dispatcher.UIThread.Post(() =>
         {
-            try { bmp.Dispose(); }
+            try { bitmap.Dispose(); }
             catch { /* may already be disposed by Avalonia */ }
         }, DispatcherPriority.Background);
     }

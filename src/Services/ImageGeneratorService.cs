@@ -274,8 +274,7 @@ public class ImageGeneratorService : IImageGeneratorService
 
         // Возвращает инструмент для состояния в графическом контексте для
         // сложных фигур 
-        var disposable = ctx.PushTransform(matrix);
-        return disposable;
+        return ctx.PushTransform(matrix);
     }
     /// <summary>
     /// Fits the image inside the section minus padding while keeping its aspect ratio. It then
@@ -396,7 +395,7 @@ public class ImageGeneratorService : IImageGeneratorService
 
         // FontSize divided by 4.5 gives logical units, and multiplying by scale gives pixels:
         // FontSize 18 at scale 8 becomes 4 units, or 32 pixels.
-        double baseFontSize = section.FontSize / 4.5;
+        double baseFontSize = section.FontSize / StackElements.VisualScale;
         double fontSizePx = baseFontSize * scale;
 
         // Only the family Name enters the key, so two families with the same Name share whichever

@@ -110,7 +110,7 @@ public class PrinterService
 
         // Source pixels are scaled by dotsPerMm / 13, so at 8 dots per mm a 650-pixel-wide image
         // becomes 400 dots. Both sizes are kept at 1 dot or more.
-        var scale = dotsPerMm / 13.0;
+        var scale = dotsPerMm / ImageGeneratorService.RenderScale;
 
         var printWidth = (int)Math.Round(pixelWidth * scale);
         var printHeight = (int)Math.Round(pixelHeight * scale);
@@ -143,7 +143,7 @@ public class PrinterService
             ctx.DrawImage(bitmap, new Rect(0, 0, printWidth, printHeight));
         }
 
-        var result = (Bitmap)newBitmap;
+        Bitmap result = newBitmap;
 
 
         var w = canvasWidth;
@@ -465,7 +465,7 @@ public class PrinterService
     /// </summary>
     private string CalculateInitialPosition(int initPos)
     {
-        if (Convert.ToInt32(initPos) < 0)
+        if (initPos < 0)
             return initPos.ToString();
         return "+" + initPos;
     }

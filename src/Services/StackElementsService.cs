@@ -313,7 +313,7 @@ public class StackElementsService : ReactiveObject, IStackElementsService
         {
             if (token.IsCancellationRequested) return null;
             // Passes a one-element list, so each stack is rendered on its own.
-            return _imageGenerator.GenerateImage([element], 13d);
+            return _imageGenerator.GenerateImage([element], ImageGeneratorService.RenderScale);
         }, token);
 
         // A render that was cancelled while running is disposed on the UI thread rather than

@@ -135,9 +135,6 @@ public class ExcelBindingViewModel : ViewModelBase
         // the file name, workbook or links.
         if (files.Count < 1)
             return;
-        await using var stream = await files[0].OpenReadAsync();
-        using var reader = new StreamReader(stream);
-
         FilenameExcel = files[0].Name;
         // The workbook is parsed from the file's local path through its own read-only FileStream,
         // which is closed as soon as the workbook is built; WorkbookFactory reads both the binary

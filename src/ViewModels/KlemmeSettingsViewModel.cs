@@ -31,21 +31,21 @@ namespace MultiTables.ViewModels
         public ReactiveCommand<Unit, Unit> GenerateKlemmeCommand { get; }
         public ReactiveCommand<Unit, Unit> KlemmeResetCommand { get; }
 
-        private double _klemmeRows = 1;
+        private double _klemmeRows = DefaultKlemmeRows;
         public double KlemmeRows
         {
             get => _klemmeRows;
             set { this.RaiseAndSetIfChanged(ref _klemmeRows, value); UpdateKlemmeState(); }
         }
 
-        private double _klemmeColumns = 5;
+        private double _klemmeColumns = DefaultKlemmeColumns;
         public double KlemmeColumns
         {
             get => _klemmeColumns;
             set { this.RaiseAndSetIfChanged(ref _klemmeColumns, value); UpdateKlemmeState(); }
         }
 
-        private double _klemmeStartNumber = 1;
+        private double _klemmeStartNumber = DefaultKlemmeStartNumber;
         public double KlemmeStartNumber
         {
             get => _klemmeStartNumber;
@@ -80,7 +80,7 @@ namespace MultiTables.ViewModels
             set { this.RaiseAndSetIfChanged(ref _klemmeSuffix, value); UpdateKlemmeState(); }
         }
 
-        private double _klemmeFontSize = 16;
+        private double _klemmeFontSize = DefaultKlemmeFontSize;
         public double KlemmeFontSize
         {
             get => _klemmeFontSize;

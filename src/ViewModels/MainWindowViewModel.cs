@@ -146,8 +146,7 @@ public class MainWindowViewModel : ViewModelBase
             // Это позволяет не дать тексту стать гигантским при сильном уменьшении зума,
             // но при этом текст всё же уменьшается при уменьшении окна.
             // При 1) Scale = 1.0 -> InverseScale = 1.0 2) Scale = 2.0 -> InverseScale = 0.6 3) Scale = 0.5 -> InverseScale = 1.8
-            double inverseScale = 1.0 + 0.8 * ((1.0 / ViewScale) - 1.0);
-            return inverseScale;
+            return 1.0 + 0.8 * ((1.0 / ViewScale) - 1.0);
         }
     }
 
@@ -1000,13 +999,13 @@ public class MainWindowViewModel : ViewModelBase
         if (window == null) return;
         // A closed dialog yields null, which matches no case, so nothing is cloned. Nearby passes
         // insertToEnd false and End passes insertToEnd true.
-        var result = await new DuplicateDialog().ShowDialog<MultiTables.Enums.DuplicateResult?>(window);
+        var result = await new DuplicateDialog().ShowDialog<DuplicateResult?>(window);
         switch (result)
         {
-            case MultiTables.Enums.DuplicateResult.Nearby:
+            case DuplicateResult.Nearby:
                 _stackService.CloneStackElement(template, insertToEnd: false);
                 break;
-            case MultiTables.Enums.DuplicateResult.End:
+            case DuplicateResult.End:
                 _stackService.CloneStackElement(template, insertToEnd: true);
                 break;
         }
@@ -1105,7 +1104,7 @@ public class MainWindowViewModel : ViewModelBase
         // CPU-bound десериализация — в background
         var (dto, stacks) = await Task.Run(() =>
         {
-            var dto = MultiTables.Services.StackSerializer.FromJson(json);
+            var dto = StackSerializer.FromJson(json);
             if (dto == null) return (null, null);
 
             var imageMap  = dto.Images.ToDictionary(a => a.Id, a => a.Data);
@@ -1184,12 +1183,11 @@ public class MainWindowViewModel : ViewModelBase
         });
 
         if (file == null) return;
-        string pathStr = file.Path.LocalPath;
         // Path and name are set before serializing, so the title changes as soon as the file is
         // chosen. A cancelled picker changes neither.
-        PathProject = pathStr;
+        PathProject = file.Path.LocalPath;
         NameProject = file.Name;
-        var json = await new MultiTables.Services.StackSerializer(ListStackElements).ToJsonAsync(
+        var json = await new StackSerializer(ListStackElements).ToJsonAsync(
             _stackService.IsVertical, _stackService.Height,
             _stackService.IsCombinedWidth, _stackService.CombinedWidth,
             _stackService.IsShowBorder, _stackService.BorderRadius, _stackService.BorderThick,
@@ -1210,7 +1208,7 @@ public class MainWindowViewModel : ViewModelBase
             await SaveAsToFile();
             return;
         }
-        var json = await new MultiTables.Services.StackSerializer(ListStackElements).ToJsonAsync(
+        var json = await new StackSerializer(ListStackElements).ToJsonAsync(
             _stackService.IsVertical, _stackService.Height,
             _stackService.IsCombinedWidth, _stackService.CombinedWidth,
             _stackService.IsShowBorder, _stackService.BorderRadius, _stackService.BorderThick,

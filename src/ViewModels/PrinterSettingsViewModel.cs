@@ -64,21 +64,21 @@ public class PrinterSettingsViewModel : ViewModelBase
         
         ApplySettings = ReactiveCommand.Create(() =>
         {
-            _printerService.Settings.Darkness = Darkness!;
-            _printerService.Settings.Speed = Speed!;
-            _printerService.Settings.Copies = Copies!;
+            _printerService.Settings.Darkness = Darkness;
+            _printerService.Settings.Speed = Speed;
+            _printerService.Settings.Copies = Copies;
             _printerService.Settings.PaperMode = PaperMode;
             _printerService.Settings.HeightOffset = HeightOffset;
             _printerService.Settings.WidthOffset = WidthOffset;
             _printerService.Settings.Rotate = PreviewViewModel.IsVertical ? 0 : 90;
             if(PaperMode == 1) { Gap = 0; }
-            _printerService.Settings.Gap = Gap!;
+            _printerService.Settings.Gap = Gap;
             
             if (PaperMode == 1 && !IsGapBetweenElements)
             {
                 // StitchImages needs at least one rendered image, as PrintMultiple does below.
                 if(SelectedPrinter != null && previewViewModel.ListStackElements.Any(el => el.CachedImage is not null))
-                    _printerService.Print(PrinterSettingsViewModel.StitchImages(previewViewModel.ListStackElements, previewViewModel.IsVertical,2), SelectedPrinter);   
+                    _printerService.Print(StitchImages(previewViewModel.ListStackElements, previewViewModel.IsVertical,2), SelectedPrinter);   
             }
             else
             {
@@ -204,22 +204,19 @@ public class PrinterSettingsViewModel : ViewModelBase
         ObservableCollection<StackElements> elements,
         bool isVertical, int borderThickness = 2)
     {
-        var rawImages = elements.Select(el => el.CachedImage);
-        var images = rawImages
+        var images = elements.Select(el => el.CachedImage)
             .Where(img => img is not null)
             .ToList();
         if (images.Count == 0) throw new InvalidOperationException("No images to stitch");
-
-        int borderSpace = borderThickness;
 
         // Считаем итоговые размеры с учетом обводок
         // В горизонтальном режиме: сумма ширин - (кол-во-1) * обводка
         int totalWidth = isVertical 
             ? images.Max(i => i!.PixelSize.Width) 
-            : images.Sum(i => i!.PixelSize.Width) - borderSpace * (images.Count - 1);
+            : images.Sum(i => i!.PixelSize.Width) - borderThickness * (images.Count - 1);
 
         int totalHeight = isVertical
-            ? images.Sum(i => i!.PixelSize.Height) - borderSpace * (images.Count - 1)
+            ? images.Sum(i => i!.PixelSize.Height) - borderThickness * (images.Count - 1)
             : images.Max(i => i!.PixelSize.Height);
 
         var rtb = new RenderTargetBitmap(new PixelSize(totalWidth, totalHeight));
@@ -238,8 +235,8 @@ public class PrinterSettingsViewModel : ViewModelBase
 
                 // Сдвиг: накладываем их так, чтобы правая обводка первой встала на левую обводку второй
                 currentOffset += isVertical
-                    ? img.PixelSize.Height - borderSpace
-                    : img.PixelSize.Width - borderSpace;
+                    ? img.PixelSize.Height - borderThickness
+                    : img.PixelSize.Width - borderThickness;
             }
             return rtb;
         }

@@ -129,7 +129,7 @@ namespace MultiTables.Views
             var name = "";
             while (index >= 0)
             {
-                name = (char)(65 + (index % 26)) + name;
+                name = (char)('A' + (index % 26)) + name;
                 index = (index / 26) - 1;
             }
             return name;

@@ -281,7 +281,7 @@ public partial class MainWindow : Window
             foreach (var b in boundaries)
             {
                 double dist = Math.Abs(currentDividerX - b);
-                if (dist < bestDist && dist <= 5)
+                if (dist < bestDist && dist <= SnapThreshold)
                 {
                     bestDist = dist;
                     bestBoundary = b;

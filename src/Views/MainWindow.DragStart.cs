@@ -104,9 +104,8 @@ public partial class MainWindow : Window
 
                 try
                 {
-                    // The drag result is not used, and a COMException is caught so this async void
-                    // handler does not throw.
-                    var result = await DragDrop.DoDragDrop(e, dragData, DragDropEffects.Move);
+                    // A COMException is caught so this async void handler does not throw.
+                    await DragDrop.DoDragDrop(e, dragData, DragDropEffects.Move);
                 }
                 catch (COMException) { }
             }

@@ -158,11 +158,11 @@ public partial class MainWindow : Window
         // assigned.
         var visual = this.GetVisualAt(pos);
 
-        MultiTables.Models.Section? hitSection = null;
+        Section? hitSection = null;
         Control? current = visual as Control;
         while (current != null)
         {
-            if (current.DataContext is MultiTables.Models.Section section)
+            if (current.DataContext is Section section)
             {
                 hitSection = section;
                 break;
@@ -260,7 +260,7 @@ public partial class MainWindow : Window
             if (focused is TextBox tb && tb.FindAncestorOfType<NumericUpDown>() == null)
                 return;
 
-            if (this.DataContext is MultiTables.ViewModels.MainWindowViewModel vm)
+            if (this.DataContext is MainWindowViewModel vm)
             {
                 if (e.KeyModifiers.HasFlag(KeyModifiers.Shift))
                     vm.ExecuteRedo();
