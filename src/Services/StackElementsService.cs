@@ -186,7 +186,7 @@ public class StackElementsService : ReactiveObject, IStackElementsService
         }
     }
     
-     public event Action? StateChanged;
+    public event Action? StateChanged;
     public event Action<bool>? IsVerticalChanged;
 
     public StackElementsService(IImageGeneratorService imageGenerator, ObjectCloner cloner)

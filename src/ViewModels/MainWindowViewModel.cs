@@ -157,14 +157,14 @@ public class MainWindowViewModel : ViewModelBase
     public string ViewScalePercentText => $"{ViewScale * 100:F0}%";
 
     private string _pathProject;
-        public string PathProject
+    public string PathProject
     {
         get => _pathProject;
         set => this.RaiseAndSetIfChanged(ref _pathProject, value);
     }
 
     private string _nameProject;
-        public string NameProject
+    public string NameProject
     {
         get => _nameProject;
         set
@@ -178,7 +178,7 @@ public class MainWindowViewModel : ViewModelBase
     }
 
     public string WindowTitle
-        {
+    {
         get
         {
             // A null, empty or whitespace name shows only the application name. NewProjectAsync
@@ -878,42 +878,42 @@ public class MainWindowViewModel : ViewModelBase
     /// non-empty. Otherwise the render pass fills it in later.
     /// </summary>
     public void SetCodeType(MatrixCodeType? type)
-        {
-            var targets = Targets;
-            if (targets.Count == 0) return;
+    {
+        var targets = Targets;
+        if (targets.Count == 0) return;
 
-            if (type == null)
+        if (type == null)
+        {
+            bool newState = targets.All(s => s.IsCode);
+            foreach (var s in targets)
             {
-                bool newState = targets.All(s => s.IsCode);
-                foreach (var s in targets)
+                s.IsCode = !newState;
+                if (s.IsCode)
                 {
-                    s.IsCode = !newState;
-                    if (s.IsCode)
+                    if (s.CodeType == null)
                     {
-                        if (s.CodeType == null)
-                        {
-                            s.CodeType = MatrixCodeType.QRCode;
-                            s.CodeIcon = MatrixCodeType.QRCode.GetEnumMemberValue();
-                        }
+                        s.CodeType = MatrixCodeType.QRCode;
+                        s.CodeIcon = MatrixCodeType.QRCode.GetEnumMemberValue();
                     }
-                    if (s.IsCode && !string.IsNullOrEmpty(s.RenderedText))
-                        s.ImageBitmap = MatrixCodeGenerator.GenerateCode(s.RenderedText, s.CodeType, 300);
                 }
-            }
-            else
-            {
-                // An explicit type forces every target into code mode with that type and icon,
-                // whether or not it was a code before.
-                foreach (var s in targets)
-                {
-                    s.IsCode = true;
-                    s.CodeType = type;
-                    s.CodeIcon = type.GetEnumMemberValue();
-                    if (!string.IsNullOrEmpty(s.RenderedText))
-                        s.ImageBitmap = MatrixCodeGenerator.GenerateCode(s.RenderedText, s.CodeType, 300);
-                }
+                if (s.IsCode && !string.IsNullOrEmpty(s.RenderedText))
+                    s.ImageBitmap = MatrixCodeGenerator.GenerateCode(s.RenderedText, s.CodeType, 300);
             }
         }
+        else
+        {
+            // An explicit type forces every target into code mode with that type and icon,
+            // whether or not it was a code before.
+            foreach (var s in targets)
+            {
+                s.IsCode = true;
+                s.CodeType = type;
+                s.CodeIcon = type.GetEnumMemberValue();
+                if (!string.IsNullOrEmpty(s.RenderedText))
+                    s.ImageBitmap = MatrixCodeGenerator.GenerateCode(s.RenderedText, s.CodeType, 300);
+            }
+        }
+    }
     /// <summary>
     /// Вызов из SelectableMenu — SVG-иконка badge сохраняется как Section.ImagePath
     /// для всех выделенных секций.
@@ -943,17 +943,17 @@ public class MainWindowViewModel : ViewModelBase
     }
 
     private void ElementTextAlignmentSetter(TextAlignment alignment)
-        {
-            var targets = Targets;
-            if (targets.Count == 0) return;
+    {
+        var targets = Targets;
+        if (targets.Count == 0) return;
 
-            // Pressing the alignment that all targets already share resets them to Center. For
-            // example, all Left plus pressing Left gives Center, while all Center plus pressing
-            // Center stays Center. A mixed selection gets the pressed alignment.
-            bool allIsAlign = targets.All(s => s.HorizontalTextAlignment == alignment);
-            var newAlign = allIsAlign ? TextAlignment.Center : alignment;
-            foreach (var s in targets)
-                s.HorizontalTextAlignment = newAlign;
+        // Pressing the alignment that all targets already share resets them to Center. For
+        // example, all Left plus pressing Left gives Center, while all Center plus pressing
+        // Center stays Center. A mixed selection gets the pressed alignment.
+        bool allIsAlign = targets.All(s => s.HorizontalTextAlignment == alignment);
+        var newAlign = allIsAlign ? TextAlignment.Center : alignment;
+        foreach (var s in targets)
+            s.HorizontalTextAlignment = newAlign;
 
         // The section values changed but the selection did not, so OnSelectionChanged will not
         // fire. The three flags are raised here by hand.

@@ -144,8 +144,8 @@ public partial class MainWindow : Window
         .HasFlag(KeyModifiers.Shift) ? 0.1 : 0.01;
 
     /// <summary>
-/// Собирает позиции (в экранных координатах) секционных границ соседних элементов стека.
-/// </summary>
+    /// Собирает позиции (в экранных координатах) секционных границ соседних элементов стека.
+    /// </summary>
     private static List<double> CollectNeighborSectionBoundaries(
         Models.StackElements stack, Models.Element currentElement)
     {
@@ -168,8 +168,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-/// Добавляет в boundaries позиции секционных границ элемента source в экранных координатах.
-/// </summary>
+    /// Добавляет в boundaries позиции секционных границ элемента source в экранных координатах.
+    /// </summary>
     private static void CollectBoundariesFrom(Models.Element source, List<double> boundaries)
     {
         // An element with one section or none has no inner boundaries.
@@ -190,12 +190,12 @@ public partial class MainWindow : Window
     }
 
 
-  /// <summary>
-  /// The divider Border's DataContext is the section on its left, and the section after it is the
-  /// right one. A divider on the last section, or one outside an element or a stack, starts no
-  /// resize.
-  /// </summary>
-  private void OnSectionResizePressed(object sender, PointerPressedEventArgs e)
+    /// <summary>
+    /// The divider Border's DataContext is the section on its left, and the section after it is the
+    /// right one. A divider on the last section, or one outside an element or a stack, starts no
+    /// resize.
+    /// </summary>
+    private void OnSectionResizePressed(object sender, PointerPressedEventArgs e)
     {
         if (sender is not Border border) return;
         if (border.DataContext is not Models.Section leftSection) return;
