@@ -211,7 +211,7 @@ public class ImageGeneratorService : IImageGeneratorService
 
             int sectionCount = row.Sections.Count;
             double totalSectionRatio = row.Sections.Sum(s => s.WidthRatio);
-            double currentPixelXLogical = offsetX;
+            double currentX = offsetX;
 
             for (int sectionIndex = 0; sectionIndex < sectionCount; sectionIndex++)
             {
@@ -220,33 +220,33 @@ public class ImageGeneratorService : IImageGeneratorService
                 // With WidthRatio 1 and 3 in width 20 at offsetX 5, the first section is 5 wide
                 // and the last runs from 10 to 25, so it is 15 wide.
                 double sectionWidthLogical = (sectionIndex == sectionCount - 1)
-                    ? (offsetX + width - currentPixelXLogical)
+                    ? (offsetX + width - currentX)
                     : (width * section.WidthRatio / totalSectionRatio);
 
-                double pixelSectionWidth    = sectionWidthLogical * scale;
-                double pixelSecPositionLogX = currentPixelXLogical * scale;
+                double pixelSectionWidth = sectionWidthLogical * scale;
+                double pixelX = currentX * scale;
 
                 // Белый фон секции
-                ctx.FillRectangle(Brushes.White, new Rect(pixelSecPositionLogX, pixelY, pixelSectionWidth, pixelRowHeight));
+                ctx.FillRectangle(Brushes.White, new Rect(pixelX, pixelY, pixelSectionWidth, pixelRowHeight));
 
                 // Images take priority: a section with a bitmap or the SVG flag is never drawn as
                 // text, even when it has Text.
                 if (section.ImageBitmap != null || section.IsSvg)
-                    DrawImage(ctx, section, pixelSecPositionLogX, pixelY, pixelSectionWidth, pixelRowHeight);
+                    DrawImage(ctx, section, pixelX, pixelY, pixelSectionWidth, pixelRowHeight);
                 else if (section.Text is not null)
-                    DrawText(ctx, section, pixelSecPositionLogX, pixelY, pixelSectionWidth, pixelRowHeight, scale);
+                    DrawText(ctx, section, pixelX, pixelY, pixelSectionWidth, pixelRowHeight, scale);
 
                 // Разделитель между секциями
                 if (sectionIndex < sectionCount - 1 || drawVertical)
                     ctx.FillRectangle(brushColor,
-                        new Rect(pixelSecPositionLogX + pixelSectionWidth - thickness, pixelY, thickness, pixelRowHeight));
+                        new Rect(pixelX + pixelSectionWidth - thickness, pixelY, thickness, pixelRowHeight));
                 // Bars are drawn after the content, so they overlap its edge rather than being
                 // hidden under it.
                 if (bottomBorder)
                     ctx.FillRectangle(brushColor,
-                        new Rect(pixelSecPositionLogX, pixelY + pixelRowHeight - thickness, pixelSectionWidth, thickness));
+                        new Rect(pixelX, pixelY + pixelRowHeight - thickness, pixelSectionWidth, thickness));
 
-                currentPixelXLogical += sectionWidthLogical;
+                currentX += sectionWidthLogical;
             }
 
             currentY += rowHeight;

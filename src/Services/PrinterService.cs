@@ -188,7 +188,7 @@ public class PrinterService
         return result;
     }
 
-    private void Go2Print(string printerName, Bitmap mainfile)
+    private void Go2Print(string printerName, Bitmap label)
     {
         // Configuration uses the _mmW and _mmH values left by the preparation of this bitmap.
         ConfigurePrinter(printerName);
@@ -196,7 +196,7 @@ public class PrinterService
         {
             _printer.Command.Start();
 
-            var (data, w, h) = BitmapConverter.Convert(mainfile);
+            var (data, w, h) = BitmapConverter.Convert(label);
 
             // The header carries the width offset and the width and height reported by
             // BitmapConverter. It is joined with the image bytes so that both go out in a single
@@ -241,17 +241,17 @@ public class PrinterService
     {
         var dotsPerMm = GetPrinterDotsPerMm(printerName);
 
-        using var mainfileKey = PrepareImage4Printing(bitmaps[0], dotsPerMm);
+        using var firstLabel = PrepareImage4Printing(bitmaps[0], dotsPerMm);
         ConfigurePrinter(printerName);
 
         try
         {
-            SendLabel(mainfileKey);
+            SendLabel(firstLabel);
 
             for (var i = 1; i < bitmaps.Count; i++)
             {
-                using var key = PrepareImage4Printing(bitmaps[i], dotsPerMm);
-                SendLabel(key);
+                using var label = PrepareImage4Printing(bitmaps[i], dotsPerMm);
+                SendLabel(label);
             }
         }
         finally
@@ -287,11 +287,11 @@ public class PrinterService
     /// Expects an open, configured printer, and frames one label between Start and End using the
     /// same header layout as Go2Print.
     /// </summary>
-    private void SendLabel(Bitmap mainfile)
+    private void SendLabel(Bitmap label)
     {
         _printer.Command.Start();
 
-        (var data, int w, int h) = BitmapConverter.Convert(mainfile);
+        (var data, int w, int h) = BitmapConverter.Convert(label);
 
         var header = $"Q{Settings.WidthOffset},0,{w},{h}\n";
         var headerBytes = Encoding.ASCII.GetBytes(header);

@@ -55,7 +55,7 @@ public partial class LeftMenuPage_Excel : UserControl
 
     private void CurrentExcelLink_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
-        if ((sender as Button)?.DataContext is not Models.LinkExcel item)
+        if ((sender as Button)?.DataContext is not LinkExcel item)
             return;
 
         if (DataContext is LeftMenuViewModel vm)

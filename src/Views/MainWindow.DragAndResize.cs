@@ -29,8 +29,8 @@ public partial class MainWindow : Window
     /// pressed, and OnSectionDrop reads them to choose between an internal move and a cross-element
     /// transfer.
     /// </summary>
-    private Models.Section? _dragSection;
-    private Models.Element? _dragSourceElement;
+    private Section? _dragSection;
+    private Element? _dragSourceElement;
 
     /// <summary>
     /// Non-null only between a divider press and its release; the Moved handlers do nothing while
@@ -147,7 +147,7 @@ public partial class MainWindow : Window
     /// Собирает позиции (в экранных координатах) секционных границ соседних элементов стека.
     /// </summary>
     private static List<double> CollectNeighborSectionBoundaries(
-        Models.StackElements stack, Models.Element currentElement)
+        StackElements stack, Element currentElement)
     {
         // Only the elements directly before and after the current one are checked, so a divider
         // can only snap to boundaries of adjacent elements.
@@ -170,7 +170,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Добавляет в boundaries позиции секционных границ элемента source в экранных координатах.
     /// </summary>
-    private static void CollectBoundariesFrom(Models.Element source, List<double> boundaries)
+    private static void CollectBoundariesFrom(Element source, List<double> boundaries)
     {
         // An element with one section or none has no inner boundaries.
         if (source.Sections.Count < 2) return;
@@ -198,16 +198,16 @@ public partial class MainWindow : Window
     private void OnSectionResizePressed(object sender, PointerPressedEventArgs e)
     {
         if (sender is not Border border) return;
-        if (border.DataContext is not Models.Section leftSection) return;
+        if (border.DataContext is not Section leftSection) return;
 
-        var parentElement = FindAncestorDataContext<Models.Element>(border);
+        var parentElement = FindAncestorDataContext<Element>(border);
         if (parentElement == null) return;
 
         int idx = parentElement.Sections.IndexOf(leftSection);
         if (idx < 0 || idx >= parentElement.Sections.Count - 1) return;
 
         var rightSection = parentElement.Sections[idx + 1];
-        var parentStack = FindAncestorDataContext<Models.StackElements>(border);
+        var parentStack = FindAncestorDataContext<StackElements>(border);
         if (parentStack == null) return;
 
         // Ratios are relative weights, so their total at press time is kept to turn pixel moves
@@ -362,9 +362,9 @@ public partial class MainWindow : Window
     private void OnElementResizePressed(object sender, PointerPressedEventArgs e)
     {
         if (sender is not Border border) return;
-        if (border.DataContext is not Models.Element element) return;
+        if (border.DataContext is not Element element) return;
 
-        var stack = FindAncestorDataContext<Models.StackElements>(border);
+        var stack = FindAncestorDataContext<StackElements>(border);
         if (stack == null) return;
 
         int idx = stack.ElementsList.IndexOf(element);
@@ -448,7 +448,7 @@ public partial class MainWindow : Window
         if (sender is not Control control) return;
 
         // DataContext handle — сам Section (теперь handle = секция целиком)
-        Models.Section? section = control.DataContext as Models.Section;
+        Section? section = control.DataContext as Section;
 
         // Если это был внутренний polotno whole-section handle — ищем родительский Section
         if (section == null)
@@ -456,7 +456,7 @@ public partial class MainWindow : Window
 
         if (section == null) return;
 
-        var element = FindAncestorDataContext<Models.Element>(control);
+        var element = FindAncestorDataContext<Element>(control);
         if (element == null) return;
 
         _dragSection = section;
@@ -503,16 +503,16 @@ public partial class MainWindow : Window
         if (sender is not Border b) return;
 
         // Снимаем IsActive с секции, на которую бросили
-        if (b.DataContext is Models.Section dropSection)
+        if (b.DataContext is Section dropSection)
             dropSection.IsActive = false;
 
         // Цель для вставки — найти Element, к которому принадлежит drop-target
-        var targetElement = FindAncestorDataContext<Models.Element>(b);
+        var targetElement = FindAncestorDataContext<Element>(b);
         if (targetElement == null) return;
 
         // Индекс вставки: позиция, на которую указывает курсор
         int insertIndex = targetElement.Sections.IndexOf(
-            b.DataContext as Models.Section ?? targetElement.Sections.FirstOrDefault());
+            b.DataContext as Section ?? targetElement.Sections.FirstOrDefault());
 
         if (insertIndex < 0) insertIndex = targetElement.Sections.Count;
 
@@ -544,7 +544,7 @@ public partial class MainWindow : Window
         if (sender is not Control control) return;
 
         // stackroot handle — DataContext сам StackElements, не ищем ancestor
-        var stackElement = control.DataContext as Models.StackElements;
+        var stackElement = control.DataContext as StackElements;
         if (stackElement == null) return;
 
         var vm = DataContext as MainWindowViewModel;
