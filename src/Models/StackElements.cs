@@ -20,7 +20,7 @@ namespace MultiTables.Models
         private bool _isShowBorder = true;
 
         // Поля для логики
-        private ObservableCollection<Element> _stackElements = new();
+        private ObservableCollection<Element> _elementsList = new();
         private int _index;
         private double _width = 50;
         private double _visualWidth = 261;
@@ -125,14 +125,14 @@ namespace MultiTables.Models
         public ReactiveCommand<Unit, Unit> AddRowCommand { get; }
         public ObservableCollection<Element> ElementsList
         {
-            get => _stackElements;
+            get => _elementsList;
             set
             {
-                if (_stackElements == value) return;
+                if (_elementsList == value) return;
 
-                UnsubscribeCollectionEvents(_stackElements);
-                this.RaiseAndSetIfChanged(ref _stackElements, value);
-                SubscribeCollectionEvents(_stackElements);
+                UnsubscribeCollectionEvents(_elementsList);
+                this.RaiseAndSetIfChanged(ref _elementsList, value);
+                SubscribeCollectionEvents(_elementsList);
                 RecalculationSizes();
             }
         }
@@ -224,19 +224,19 @@ namespace MultiTables.Models
 
         public StackElements()
         {
-            SubscribeCollectionEvents(_stackElements);
+            SubscribeCollectionEvents(_elementsList);
 
             AddRowCommand = ReactiveCommand.Create(() =>
             {
 
-                if (_stackElements.Count >= 10) return;
+                if (_elementsList.Count >= 10) return;
 
                 var newElement = new Element();
                 newElement.RequestRemoveSelf += RemoveElement;
 
                 newElement.Sections.Add(new Section { Text = DefaultText });
 
-                _stackElements.Add(newElement);
+                _elementsList.Add(newElement);
                 RecalculationSizes();
 
             });
@@ -244,13 +244,13 @@ namespace MultiTables.Models
             DeleteElement = ReactiveCommand.Create(() =>
             {
 
-                foreach (var element in _stackElements)
+                foreach (var element in _elementsList)
                 {
                     element.NotifyRemoved();
                     element.RequestRemoveSelf -= RemoveElement;
                 }
 
-                _stackElements.Clear();
+                _elementsList.Clear();
                 CollectionChanged?.Invoke(this);
                 ElementsCleared?.Invoke();
             });
@@ -311,19 +311,19 @@ namespace MultiTables.Models
 
         private void RemoveElement(Element element)
         {
-            if (_stackElements.Contains(element))
-                _stackElements.Remove(element);
-            if (_stackElements.Count <= 0)
+            if (_elementsList.Contains(element))
+                _elementsList.Remove(element);
+            if (_elementsList.Count <= 0)
                 CollectionChanged?.Invoke(this);
             RecalculationSizes();
         }
 
         public void RecalculationSizes()
         {
-            int count = _stackElements?.Count ?? 0;
-            if (count == 0 || _stackElements == null) return;
+            int count = _elementsList?.Count ?? 0;
+            if (count == 0 || _elementsList == null) return;
 
-            double totalRatio = _stackElements.Sum(e => e.HeightRatio);
+            double totalRatio = _elementsList.Sum(e => e.HeightRatio);
             if (totalRatio <= 0) return;
 
             double totalMarginsHeight = (count - 1) * 2;
@@ -331,7 +331,7 @@ namespace MultiTables.Models
             double availableHeight = VisualHeight - totalMarginsHeight;
             if (availableHeight < count) availableHeight = count;
 
-            foreach (var el in _stackElements)
+            foreach (var el in _elementsList)
             {
                 // Пропорция: ( Высота_Родителя - Разрывы ) * (Мой_Коэфф / Сумма_Коэфф)
                 double myVisualHeight = (availableHeight * el.HeightRatio) / totalRatio;

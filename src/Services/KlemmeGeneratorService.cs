@@ -117,14 +117,14 @@ public class KlemmeGeneratorService : IKlemmeGeneratorService
         // order; with 5 columns and Horizontal mirror, column 0 uses index 4. Vertical counts down
         // each column first, Horizontal across each row first, and other directions use the column
         // alone.
-        int mr = (mirror == KlemmeMirror.Horizontal || mirror == KlemmeMirror.Both) ? (cols - 1 - c) : c;
+        int mcol = (mirror == KlemmeMirror.Horizontal || mirror == KlemmeMirror.Both) ? (cols - 1 - c) : c;
         int mrow = (mirror == KlemmeMirror.Vertical || mirror == KlemmeMirror.Both) ? (rows - 1 - r) : r;
 
         return direction switch
         {
-            KlemmeDirection.Vertical => mr * rows + mrow,
-            KlemmeDirection.Horizontal => mrow * cols + mr,
-            _ => mr,
+            KlemmeDirection.Vertical => mcol * rows + mrow,
+            KlemmeDirection.Horizontal => mrow * cols + mcol,
+            _ => mcol,
         };
     }
 
