@@ -55,9 +55,8 @@ public class StackElementsService : ReactiveObject, IStackElementsService
             this.RaiseAndSetIfChanged(ref _listStackElements, value);
             _listStackElements.CollectionChanged += OnCollectionChanged;
             foreach (var stack in _listStackElements) { SubscribeToElement(stack); ScheduleRender(stack); }
-            // Renumbers the stacks on every change to the assigned collection, and once right
-            // away.
-            _listStackElements.CollectionChanged += (s, e) => UpdateIndexes();
+            // OnCollectionChanged renumbers the stacks on every change to the assigned collection;
+            // this renumbers them once right away.
             UpdateIndexes();
         }
     }
